@@ -1,0 +1,11 @@
+namespace GarbeRa.UpdateChecker;
+
+internal enum CheckStatus
+{
+    NoLocalInstallation,
+    NoSavedSession,
+    NotAllowed,
+    UpToDate,
+    UpdateAvailable,
+    Error
+}
