@@ -128,9 +128,9 @@ public class Application : IExternalApplication
             {
                 DebugLogger.Info("[Application.StartupRestore] Starting persisted session restore from Loader startup");
                 var result = await AuthenticationManager.TryRestorePersistedSessionAsync();
-                DebugLogger.Info($"[Application.StartupRestore] Restore result: success={result.Success}, error='{result.Error ?? "<none>"}'");
+                DebugLogger.Info($"[Application.StartupRestore] Restore result: success={result.Ok}, error='{result.ErrorMessage ?? "<none>"}'");
 
-                if (result.Success)
+                if (result.Ok)
                 {
                     DebugLogger.Info("[Application.StartupRestore] Checking installer updates after persisted session restore");
                     await InstallerAutoUpdater.CheckAndDownloadInstallerUpdateAsync();

@@ -288,7 +288,7 @@ namespace GarbeRa
                 // The value is not escaped for the replacement, so a "$" in it is read as a
                 // substitution token, and quotes in it break later reads.
                 string pattern = $@"({Regex.Escape(key)}\s*=\s*[""'])[^""']*([""'])";
-                string replacement = $"$1{value}$2";
+                string replacement = $"${{1}}{value}$2";
 
                 if (Regex.IsMatch(content, pattern))
                 {

@@ -9,8 +9,6 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using Newtonsoft.Json.Linq;
-using GarbeRa.Handlers;
-using GarbeRa.Loader;
 
 namespace GarbeRa
 {

@@ -278,6 +278,22 @@ namespace GarbeRa.Services
             }
         }
 
+        /// <summary>Lists a workspace's members via /v1/workspaces/&lt;id&gt;/members.</summary>
+        public static async Task<List<WorkspaceMember>> LoadWorkspaceMembersAsync(string workspaceId)
+        {
+            JObject result = await BackendApiClient.RequestAsync("GET", $"/v1/workspaces/{workspaceId}/members");
+            var members = new List<WorkspaceMember>();
+            if (result["members"] is JArray items)
+            {
+                foreach (JObject m in items.OfType<JObject>())
+                {
+                    members.Add(new WorkspaceMember { Uid = (string)m["uid"], Email = (string)m["email"], Role = (string)m["role"] });
+                }
+            }
+            DebugLogger.Info($"[WorkspaceManager] Loaded {members.Count} members of {workspaceId} via API");
+            return members;
+        }
+
         /// <summary>Removes a member via /v1/workspaces/&lt;id&gt;/members/&lt;uid&gt;.</summary>
         public static async Task RemoveMemberAsync(string workspaceId, string memberUid)
         {
