@@ -1,0 +1,132 @@
+// Stand-in (test infrastructure, not product code): test-only controls of the cloud stand-in,
+// served on its plain-http admin port only (CLOUD_STANDIN_URL): reset to the seed, inspect the
+// state, and replace Storage objects, Firestore documents or sign-in users for one test.
+using System.Text.Json.Nodes;
+
+namespace CloudStandIn;
+
+public sealed class AdminEndpoints
+{
+    private readonly CloudState _state;
+    private readonly BrokerEndpoints _broker;
+
+    public AdminEndpoints(CloudState state, BrokerEndpoints broker)
+    {
+        _state = state;
+        _broker = broker;
+    }
+
+    private static Task Error(HttpContext ctx, int status, string message) =>
+        Http.Json(ctx, status, new JsonObject { ["error"] = message });
+
+    public async Task<bool> TryHandle(HttpContext ctx)
+    {
+        var raw = Http.RawPath(ctx);
+        if (!raw.StartsWith("/admin/", StringComparison.Ordinal)) return false;
+        var seg = Http.Segments(raw);
+        string method = ctx.Request.Method.ToUpperInvariant();
+        string what = seg.Length > 1 ? seg[1] : "";
+
+        if (method == "POST" && what == "reset" && seg.Length == 2)
+        {
+            _state.Reset();
+            await Http.Json(ctx, 200, new JsonObject { ["status"] = "reset" });
+            return true;
+        }
+        if (method == "POST" && what == "broker" && seg.Length == 3 && seg[2] == "reset")
+        {
+            _broker.Reset();
+            await Http.Json(ctx, 200, new JsonObject { ["status"] = "reset" });
+            return true;
+        }
+        if (method == "GET" && what == "state" && seg.Length == 2)
+        {
+            JsonObject dump;
+            lock (_state.Gate) dump = _state.Dump();
+            await Http.Json(ctx, 200, dump);
+            return true;
+        }
+        if (what == "storage" && seg.Length >= 4)
+        {
+            // /admin/storage/{bucket}/{object path...}
+            string bucket = seg[2];
+            string name = string.Join('/', seg[3..]);
+            if (method == "PUT")
+            {
+                using var buffer = new MemoryStream();
+                await ctx.Request.Body.CopyToAsync(buffer);
+                string? type = ctx.Request.Query["contentType"];
+                bool auth = ctx.Request.Query["auth"] == "true";
+                lock (_state.Gate) _state.PutObject(bucket, name, buffer.ToArray(), string.IsNullOrEmpty(type) ? null : type, auth);
+                await Http.Json(ctx, 200, new JsonObject { ["bucket"] = bucket, ["name"] = name, ["size"] = buffer.Length, ["sha256"] = CloudState.Sha256(buffer.ToArray()), ["url"] = CloudState.ObjectUrl(bucket, name) });
+                return true;
+            }
+            if (method == "DELETE")
+            {
+                bool removed;
+                lock (_state.Gate) removed = _state.Objects.Remove(CloudState.ObjectKey(bucket, name));
+                await Http.Json(ctx, removed ? 200 : 404, new JsonObject { ["deleted"] = removed });
+                return true;
+            }
+        }
+        if (what == "firestore" && seg.Length >= 4 && (seg.Length - 2) % 2 == 0)
+        {
+            string path = string.Join('/', seg[2..]);
+            if (method == "PUT")
+            {
+                var body = Http.ParseObject(await Http.BodyText(ctx));
+                if (body == null) { await Error(ctx, 400, "The body is not a JSON object."); return true; }
+                try
+                {
+                    JsonObject stored;
+                    lock (_state.Gate)
+                    {
+                        _state.PutSeedDoc(path, body);
+                        stored = (JsonObject)_state.Doc(path)!.DeepClone();
+                    }
+                    await Http.Json(ctx, 200, stored);
+                }
+                catch (InvalidOperationException e) { await Error(ctx, 400, e.Message); }
+                return true;
+            }
+            if (method == "DELETE")
+            {
+                bool removed;
+                lock (_state.Gate) removed = _state.Docs.Remove(path);
+                await Http.Json(ctx, removed ? 200 : 404, new JsonObject { ["deleted"] = removed });
+                return true;
+            }
+            if (method == "GET")
+            {
+                JsonObject? doc;
+                lock (_state.Gate) doc = (JsonObject?)_state.Doc(path)?.DeepClone();
+                if (doc == null) await Error(ctx, 404, "No such document.");
+                else await Http.Json(ctx, 200, doc);
+                return true;
+            }
+        }
+        if (what == "users" && seg.Length == 3 && method == "PATCH")
+        {
+            // /admin/users/{uid or email}: {emailVerified?, disabled?, password?}
+            var body = Http.ParseObject(await Http.BodyText(ctx));
+            if (body == null) { await Error(ctx, 400, "The body is not a JSON object."); return true; }
+            JsonObject? answer = null;
+            lock (_state.Gate)
+            {
+                var user = _state.Users.TryGetValue(seg[2], out var byUid) ? byUid : _state.UserByEmail(seg[2]);
+                if (user != null)
+                {
+                    if (body["emailVerified"] != null) user.EmailVerified = (bool)body["emailVerified"]!;
+                    if (body["disabled"] != null) user.Disabled = (bool)body["disabled"]!;
+                    if (body["password"] != null) user.Password = (string)body["password"]!;
+                    answer = new JsonObject { ["uid"] = user.Uid, ["email"] = user.Email, ["emailVerified"] = user.EmailVerified, ["disabled"] = user.Disabled };
+                }
+            }
+            if (answer == null) await Error(ctx, 404, "No such user.");
+            else await Http.Json(ctx, 200, answer);
+            return true;
+        }
+        await Error(ctx, 404, "No such admin endpoint.");
+        return true;
+    }
+}
