@@ -9,6 +9,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using GarbeRa;
 
 /// <summary>
 /// Runs one queued assistant command at a time inside Revit's API context. At most one command is
@@ -1052,6 +1053,39 @@ public class CommandExecutor : IExternalEventHandler
         }
         catch (Exception)
         {
+        }
+    }
+
+    /// <summary>
+    /// A Python script run by name from the local UI (script list, hotkeys).
+    /// </summary>
+    public class MCPListenerScript
+    {
+        public string name;
+
+        public MCPListenerScript(string scriptName)
+        {
+            name = scriptName;
+        }
+    }
+
+    /// <summary>
+    /// Local "run script" envelope, read by TryQueueCommand and Execute like a broker command:
+    /// action is the script key, parameters is an empty object and there is no target session,
+    /// so no /response is posted.
+    /// </summary>
+    public class ScriptExecutionCommand
+    {
+        public string action;
+        public string task_id;
+        public JObject parameters = new JObject();
+        public MCPListenerScript script;
+
+        public ScriptExecutionCommand(string action, MCPListenerScript script, string taskId)
+        {
+            this.action = action;
+            this.script = script;
+            task_id = taskId;
         }
     }
 }

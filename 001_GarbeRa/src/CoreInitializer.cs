@@ -18,7 +18,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
 using Newtonsoft.Json.Linq;
-using GarbeRa.Views;
 
 /// <summary>
 /// CoreInitializer.cs - Initializes all Core functionality after login

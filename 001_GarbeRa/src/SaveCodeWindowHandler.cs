@@ -32,7 +32,7 @@ public CommandResult Handle(CommandContext ctx)
             UIDoc = ctx.UIDoc,
             Doc = ctx.Doc,
             PythonScripts = ctx.PythonScripts,
-            Parameters = new { script_id = scriptName, code = code }
+            Parameters = new { script_name = scriptName, code = code }
         };
 
         var result = setHandler.Handle(setCtx);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.UI;
-using GarbeRa.Core;
 
 namespace GarbeRa
 {

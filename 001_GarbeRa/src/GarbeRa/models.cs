@@ -23,8 +23,8 @@ namespace GarbeRa
         public List<string> Tags  { get; set; } = new List<string>();
         public string HotKey      { get; set; }
         public int Index          { get; set; }
-        // Discipline tag catalog: id → (displayLabel, fgHex, borderHex)
-        public static readonly List<(string id, string label, string fg, string border)> TagCatalog =
+        // Discipline tag catalog: Id → (Label, Fg, Bg = borderHex)
+        public static readonly List<(string Id, string Label, string Fg, string Bg)> TagCatalog =
             new List<(string, string, string, string)>
         {
             ("structural",   "Structural",    "#1D4ED8", "#BFDBFE"),
@@ -50,16 +50,16 @@ namespace GarbeRa
                 {
                     // Tags match case-insensitively against the lowercase catalog ids, so "HVAC"
                     // and "hvac" show the same chip.
-                    var cat = TagCatalog.FirstOrDefault(t => t.id == tagId.ToLower());
+                    var cat = TagCatalog.FirstOrDefault(t => t.Id == tagId.ToLower());
                     // FirstOrDefault returns a default tuple with a null id when nothing matches,
                     // so unknown tags are skipped rather than shown.
-                    if (cat.id != null)
+                    if (cat.Id != null)
                     {
                         items.Add(new TagDisplayInfo
                         {
-                            Label = cat.label,
-                            ForegroundColor = BrushFromHex(cat.fg),
-                            BorderColor = BrushFromHex(cat.border),
+                            Label = cat.Label,
+                            ForegroundColor = BrushFromHex(cat.Fg),
+                            BorderColor = BrushFromHex(cat.Bg),
                         });
                     }
                 }

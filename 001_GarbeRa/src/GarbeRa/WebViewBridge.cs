@@ -1,0 +1,990 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using GarbeRa.Services;
+
+namespace GarbeRa
+{
+    /// <summary>
+    /// Host object of the WebView window (registered as "garbera") and the bridge between the web
+    /// page and Revit. The pane hands every page message to one of the Handle… methods; the page
+    /// is told things through WebViewScriptManagerPane.PostMessage.
+    ///
+    /// It is also the store of the page's code editors. The MCP code-window handlers call the
+    /// static members synchronously on Revit's thread, where waiting for the page would block
+    /// the very thread that delivers its answer, so the bridge keeps each editor's state itself
+    /// and the page's editorResponse / scriptSaved messages keep that state current.
+    /// </summary>
+    [ComVisible(true)]
+    [ClassInterface(ClassInterfaceType.AutoDual)]
+    public class WebViewBridge
+    {
+        private static readonly object EditorsLock = new object();
+        private static readonly Dictionary<string, CodeEditorState> Editors =
+            new Dictionary<string, CodeEditorState>(StringComparer.Ordinal);
+
+        /// <summary>
+        /// Open editors, least recently used first; the last one is the active editor.
+        /// </summary>
+        private static readonly List<string> EditorOrder = new List<string>();
+
+        // ======================================================
+        //  Code editors (called by the MCP handlers)
+        // ======================================================
+
+        public static void OpenEditorInWeb(string windowId, string title, string code, string scriptId, string workspaceId, string scriptName)
+        {
+            var state = new CodeEditorState
+            {
+                WindowId = windowId,
+                ShortId = windowId.Length > 8 ? windowId.Substring(0, 8) : windowId,
+                Title = title,
+                Code = code ?? "",
+                SavedCode = code ?? "",
+                ScriptId = scriptId,
+                // A script opened by id belongs to the workspace that is active when it is opened
+                // (open_code_window refuses scripts of any other workspace).
+                WorkspaceId = workspaceId ?? (string.IsNullOrEmpty(scriptId) ? null : WorkspaceManager.ActiveWorkspaceId),
+                ScriptName = scriptName ?? title
+            };
+
+            lock (EditorsLock)
+            {
+                Editors[windowId] = state;
+                Activate(windowId);
+            }
+
+            DebugLogger.Info($"[WebViewBridge] Editor opened | window={state.ShortId} title='{title}' scriptId={scriptId ?? "<none>"}");
+
+            PostToPage("openEditor", new
+            {
+                windowId = state.WindowId,
+                shortId = state.ShortId,
+                title = state.Title,
+                code = state.Code,
+                scriptId = state.ScriptId,
+                workspaceId = state.WorkspaceId,
+                scriptName = state.ScriptName
+            });
+        }
+
+        public static CodeEditorState GetEditorState(string windowId)
+        {
+            lock (EditorsLock)
+            {
+                return FindEditor(windowId);
+            }
+        }
+
+        public static void SetEditorCode(string windowId, string code)
+        {
+            lock (EditorsLock)
+            {
+                FindEditor(windowId).Code = code ?? "";
+                Activate(windowId);
+            }
+
+            PostToPage("editorSetCode", new { windowId, code = code ?? "" });
+        }
+
+        public static void MarkEditorSaved(string windowId, string code, string scriptId)
+        {
+            CodeEditorState state;
+            lock (EditorsLock)
+            {
+                state = FindEditor(windowId);
+                state.Code = code ?? "";
+                state.SavedCode = state.Code;
+                // A save that reports no id keeps the id the editor already had.
+                if (!string.IsNullOrEmpty(scriptId))
+                {
+                    state.ScriptId = scriptId;
+                    state.WorkspaceId = WorkspaceManager.ActiveWorkspaceId;
+                }
+            }
+
+            PostToPage("editorSaved", new { windowId, scriptId = state.ScriptId, workspaceId = state.WorkspaceId, code = state.Code });
+        }
+
+        /// <summary>
+        /// Closes the editor. Unsaved code is only dropped when discardUnsaved is true; the result
+        /// says whether any was.
+        /// </summary>
+        public static bool CloseEditor(string windowId, bool discardUnsaved)
+        {
+            bool hadUnsavedCode;
+            lock (EditorsLock)
+            {
+                var state = FindEditor(windowId);
+                hadUnsavedCode = state.HasUnsavedChanges;
+                if (hadUnsavedCode && !discardUnsaved)
+                {
+                    throw new InvalidOperationException(
+                        "The editor has unsaved changes. Save it first or close it with discard_unsaved=true.");
+                }
+
+                Editors.Remove(windowId);
+                EditorOrder.Remove(windowId);
+            }
+
+            DebugLogger.Info($"[WebViewBridge] Editor closed | window={windowId} discardedUnsaved={hadUnsavedCode}");
+            PostToPage("closeEditor", new { windowId });
+            return hadUnsavedCode;
+        }
+
+        public static void ShowEditorExecutionResult(string windowId, string message, Dictionary<string, object> data = null, bool success = false)
+        {
+            PostToPage("editorExecutionResult", new
+            {
+                windowId,
+                message,
+                data = data ?? new Dictionary<string, object>(),
+                success
+            });
+        }
+
+        /// <summary>
+        /// The editor the user worked in last, or null when none is open.
+        /// </summary>
+        public static WindowInfo GetActiveEditorWindowInfo()
+        {
+            lock (EditorsLock)
+            {
+                if (EditorOrder.Count == 0)
+                    return null;
+
+                var state = Editors[EditorOrder[EditorOrder.Count - 1]];
+                return new WindowInfo
+                {
+                    WindowId = state.WindowId,
+                    ShortId = state.ShortId,
+                    Title = state.Title,
+                    ScriptId = state.ScriptId ?? ""
+                };
+            }
+        }
+
+        private static CodeEditorState FindEditor(string windowId)
+        {
+            if (windowId == null || !Editors.TryGetValue(windowId, out var state))
+                throw new KeyNotFoundException($"No code editor is open with window_id '{windowId}'.");
+            return state;
+        }
+
+        private static void Activate(string windowId)
+        {
+            EditorOrder.Remove(windowId);
+            EditorOrder.Add(windowId);
+        }
+
+        // ======================================================
+        //  Page messages: editor
+        // ======================================================
+
+        /// <summary>
+        /// The page reports one editor: { windowId, code?, title?, scriptId?, workspaceId?,
+        /// closed? }. It answers every editor message with one and sends one when the user edits,
+        /// focuses or closes an editor; an editor the page opened itself is registered here.
+        /// </summary>
+        public void HandleEditorResponse(string payloadJson)
+        {
+            var payload = ParsePayload(payloadJson);
+            string windowId = (string)payload?["windowId"];
+            if (string.IsNullOrEmpty(windowId))
+            {
+                DebugLogger.Warn("[WebViewBridge] editorResponse without windowId ignored");
+                return;
+            }
+
+            lock (EditorsLock)
+            {
+                if ((bool?)payload["closed"] == true)
+                {
+                    Editors.Remove(windowId);
+                    EditorOrder.Remove(windowId);
+                    return;
+                }
+
+                string code = (string)payload["code"];
+                if (!Editors.TryGetValue(windowId, out var state))
+                {
+                    state = new CodeEditorState
+                    {
+                        WindowId = windowId,
+                        ShortId = windowId.Length > 8 ? windowId.Substring(0, 8) : windowId,
+                        Title = "Untitled Script",
+                        Code = code ?? "",
+                        SavedCode = code ?? ""
+                    };
+                    Editors[windowId] = state;
+                }
+
+                if (code != null) state.Code = code;
+                state.Title = (string)payload["title"] ?? state.Title;
+                state.ScriptId = (string)payload["scriptId"] ?? state.ScriptId;
+                state.WorkspaceId = (string)payload["workspaceId"] ?? state.WorkspaceId;
+                Activate(windowId);
+            }
+        }
+
+        /// <summary>
+        /// The page saved a script: { scriptId, workspaceId?, windowId?, code? }. The editor it came
+        /// from is marked saved, and the workspace cache is downloaded again so runs use the new
+        /// code.
+        /// </summary>
+        public void HandleScriptSaved(string payloadJson)
+        {
+            var payload = ParsePayload(payloadJson);
+            string windowId = (string)payload?["windowId"];
+            string scriptId = (string)payload?["scriptId"];
+            string workspaceId = (string)payload?["workspaceId"] ?? WorkspaceManager.ActiveWorkspaceId;
+
+            if (!string.IsNullOrEmpty(windowId))
+            {
+                lock (EditorsLock)
+                {
+                    if (Editors.TryGetValue(windowId, out var state))
+                    {
+                        state.Code = (string)payload["code"] ?? state.Code;
+                        state.SavedCode = state.Code;
+                        if (!string.IsNullOrEmpty(scriptId))
+                        {
+                            state.ScriptId = scriptId;
+                            state.WorkspaceId = workspaceId;
+                        }
+                    }
+                }
+            }
+
+            DebugLogger.Info($"[WebViewBridge] Script saved by page | scriptId={scriptId ?? "<none>"} workspace={workspaceId}");
+            SyncWorkspaceThenSendScripts(workspaceId);
+        }
+
+        // ======================================================
+        //  Page messages: scripts and runs
+        // ======================================================
+
+        /// <summary>
+        /// Runs a listed script: { action } as SendScriptsToWeb lists it, or { workspaceId, scriptId }.
+        /// </summary>
+        public void HandleExecuteScript(string payloadJson)
+        {
+            var payload = ParsePayload(payloadJson);
+            string action = (string)payload?["action"];
+            string workspaceId = (string)payload?["workspaceId"];
+            string scriptId = (string)payload?["scriptId"];
+            if (string.IsNullOrEmpty(action))
+                action = WorkspaceSyncService.BuildScriptIdAction(workspaceId, scriptId);
+
+            var parameters = new JObject();
+            if (!string.IsNullOrEmpty(workspaceId)) parameters["workspace_id"] = workspaceId;
+            if (!string.IsNullOrEmpty(scriptId)) parameters["script_id"] = scriptId;
+
+            QueueRun(action, parameters);
+        }
+
+        /// <summary>
+        /// Runs the code of an editor: { windowId, code }. An editor holding a workspace script runs
+        /// it by id with the editor's text as the snapshot CommandExecutor uses for WebView runs;
+        /// any other editor runs through execute_code_window, which shows the result in it.
+        /// </summary>
+        public void HandleExecuteEditorCode(string payloadJson)
+        {
+            var payload = ParsePayload(payloadJson);
+            string windowId = (string)payload?["windowId"];
+            string code = (string)payload?["code"];
+
+            CodeEditorState state;
+            lock (EditorsLock)
+            {
+                state = FindEditor(windowId);
+                if (code != null) state.Code = code;
+                Activate(windowId);
+            }
+
+            if (!string.IsNullOrEmpty(state.ScriptId) && !string.IsNullOrEmpty(state.WorkspaceId))
+            {
+                QueueRun(
+                    WorkspaceSyncService.BuildScriptIdAction(state.WorkspaceId, state.ScriptId),
+                    new JObject
+                    {
+                        ["workspace_id"] = state.WorkspaceId,
+                        ["script_id"] = state.ScriptId,
+                        ["script_code"] = state.Code,
+                        ["window_id"] = windowId
+                    });
+            }
+            else
+            {
+                QueueRun("execute_code_window", new JObject
+                {
+                    ["window_id"] = windowId,
+                    ["from_llm"] = false
+                });
+            }
+        }
+
+        /// <summary>
+        /// Opens a listed script in an editor: { workspaceId?, scriptId?, name? }.
+        /// </summary>
+        public void HandleEditScript(string payloadJson)
+        {
+            var payload = ParsePayload(payloadJson);
+            string workspaceId = (string)payload?["workspaceId"] ?? WorkspaceManager.ActiveWorkspaceId;
+            string scriptId = (string)payload?["scriptId"];
+            string name = (string)payload?["name"];
+
+            if (!WorkspaceSyncService.TryResolveCachedScript(
+                    workspaceId, scriptId, name,
+                    out string resolvedId, out string resolvedName, out string filePath))
+            {
+                DebugLogger.Warn($"[WebViewBridge] editScript: '{name ?? scriptId}' not found in workspace '{workspaceId}' cache");
+                PostToPage("error", new { message = $"Script '{name ?? scriptId}' was not found." });
+                return;
+            }
+
+            string code = File.ReadAllText(filePath, System.Text.Encoding.UTF8);
+            OpenEditorInWeb(Guid.NewGuid().ToString(), resolvedName, code, resolvedId, workspaceId, resolvedName);
+        }
+
+        /// <summary>
+        /// Opens a new editor with the New Tool template.
+        /// </summary>
+        public void HandleNewTool()
+        {
+            string template = "# TOOL_META_START\r\n" +
+                "#   {\r\n" +
+                "#     \"name\": \"my_tool\",\r\n" +
+                "#     \"description\": \"Description of what this tool does\",\r\n" +
+                "#     \"tags\": [],\r\n" +
+                "#     \"inputSchema\": {\r\n" +
+                "#       \"type\": \"object\",\r\n" +
+                "#       \"properties\": {},\r\n" +
+                "#       \"required\": []\r\n" +
+                "#     }\r\n" +
+                "#   }\r\n" +
+                "# TOOL_META_END\r\n" +
+                "import json\r\n" +
+                "from Autodesk.Revit.DB import *\r\n" +
+                "# Your code here\r\n" +
+                "result_json = json.dumps({\r\n" +
+                "    'result': 'Tool executed successfully',\r\n" +
+                "    'data': {}\r\n" +
+                "})";
+
+            OpenEditorInWeb(Guid.NewGuid().ToString(), "New Human Tool", template, null, null, null);
+        }
+
+        /// <summary>
+        /// The page duplicated a script on the server; the active workspace is downloaded again.
+        /// </summary>
+        public void HandleScriptDuplicated()
+        {
+            SyncWorkspaceThenSendScripts(WorkspaceManager.ActiveWorkspaceId);
+        }
+
+        public void HandleRefresh()
+        {
+            SendScriptsToWeb(null);
+            SendWorkspacesToWeb();
+        }
+
+        /// <summary>
+        /// Writes the output of a run the page shows: { scriptName, log } to
+        /// C:\GarbeRa\logs\scripts\&lt;name&gt;_&lt;time&gt;.log.
+        /// </summary>
+        public void HandleSaveScriptLog(string payloadJson)
+        {
+            var payload = ParsePayload(payloadJson);
+            string scriptName = (string)payload?["scriptName"] ?? "script";
+            string log = (string)payload?["log"] ?? "";
+
+            string safeName = string.Concat(scriptName.Select(c => Path.GetInvalidFileNameChars().Contains(c) || c == '/' || c == '\\' ? '_' : c));
+            string folder = Path.Combine(PluginPaths.RuntimeRoot, "logs", "scripts");
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, $"{safeName}_{DateTime.Now:yyyyMMdd_HHmmss}.log");
+            File.WriteAllText(path, log, System.Text.Encoding.UTF8);
+
+            DebugLogger.Info($"[WebViewBridge] Script log saved: {path}");
+            PostToPage("scriptLogSaved", new { scriptName, path });
+        }
+
+        /// <summary>
+        /// Lists the scripts of a workspace's cache folder (the active workspace when null), as
+        /// the dockable pane lists them: manifest scripts under their names, then loose .py files.
+        /// Each carries the action that runs it.
+        /// </summary>
+        public void SendScriptsToWeb(string workspaceId)
+        {
+            workspaceId = workspaceId ?? WorkspaceManager.ActiveWorkspaceId;
+            string folder = PluginPaths.GetWorkspaceCacheFolder(workspaceId);
+            var hotkeys = LoadHotkeys();
+            var scripts = new List<object>();
+
+            if (Directory.Exists(folder))
+            {
+                var listedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var entry in WorkspaceSyncService.GetScriptManifest(workspaceId))
+                {
+                    string filePath = Path.Combine(folder, entry.Value.File);
+                    if (!File.Exists(filePath)) continue;
+
+                    scripts.Add(DescribeScript(
+                        entry.Key, entry.Value.Name, workspaceId, filePath,
+                        WorkspaceSyncService.BuildScriptIdAction(workspaceId, entry.Key), hotkeys));
+                    listedFiles.Add(Path.GetFileName(filePath));
+                }
+
+                // Loose files are keyed the way PythonScriptLoader keys them: "<folder>/<name>".
+                foreach (var filePath in Directory.GetFiles(folder, "*.py"))
+                {
+                    if (listedFiles.Contains(Path.GetFileName(filePath))) continue;
+
+                    string name = Path.GetFileNameWithoutExtension(filePath);
+                    scripts.Add(DescribeScript(
+                        null, name, workspaceId, filePath,
+                        Path.GetFileName(folder) + "/" + name, hotkeys));
+                }
+            }
+
+            PostToPage("scripts", new { workspaceId, scripts });
+        }
+
+        private static object DescribeScript(string scriptId, string name, string workspaceId, string filePath, string action, Dictionary<string, string> hotkeys)
+        {
+            string code = "";
+            try { code = File.ReadAllText(filePath); } catch { }
+            var toolMeta = FlowEditor.ToolMetaParser.ExtractToolMeta(code);
+
+            return new
+            {
+                id = scriptId,
+                name,
+                workspaceId,
+                action,
+                description = ExtractDescription(code),
+                tags = FlowEditor.ToolMetaParser.GetTags(toolMeta),
+                hotkey = hotkeys.TryGetValue(name, out var key) ? key : ""
+            };
+        }
+
+        /// <summary>
+        /// The TOOL_META description, else the first comment line.
+        /// </summary>
+        private static string ExtractDescription(string code)
+        {
+            var metaMatch = Regex.Match(code, @"""description""\s*:\s*""([^""]+)""");
+            if (metaMatch.Success)
+                return metaMatch.Groups[1].Value;
+
+            var match = Regex.Match(code, @"^\s*#\s*(.+)$", RegexOptions.Multiline);
+            if (match.Success && !match.Groups[1].Value.StartsWith("TOOL_META"))
+                return match.Groups[1].Value;
+
+            return "No description available";
+        }
+
+        /// <summary>
+        /// Queues one WebView-originated command and raises the MCP event. Refusals and a failed
+        /// raise end the run at once with scriptFinished carrying the error.
+        /// </summary>
+        private static void QueueRun(string action, JObject parameters)
+        {
+            string taskId = Guid.NewGuid().ToString();
+            var command = new JObject
+            {
+                ["action"] = action,
+                ["task_id"] = taskId,
+                ["origin"] = "webview",
+                ["parameters"] = parameters
+            };
+
+            if (!CommandExecutor.TryQueueCommand(command, out string reason))
+            {
+                DebugLogger.Warn($"[WebViewBridge] Run of '{action}' refused: {reason}");
+                PostToPage("scriptFinished", new { action, error = "Another script is running (" + reason + ")." });
+                return;
+            }
+
+            if (!MCPListenerCommand.TriggerExecution())
+            {
+                CommandExecutor.CancelQueuedCommand(taskId);
+                DebugLogger.Error($"[WebViewBridge] Run of '{action}' could not be started");
+                PostToPage("scriptFinished", new { action, error = "GarbeRa could not start the script." });
+                return;
+            }
+
+            DebugLogger.Info($"[WebViewBridge] Run queued | action='{action}' task_id={taskId}");
+        }
+
+        // ======================================================
+        //  Page messages: workspaces
+        // ======================================================
+
+        /// <summary>
+        /// Posts the cached workspace list in the shape select_workspace posts it.
+        /// </summary>
+        public void SendWorkspacesToWeb()
+        {
+            var activeId = WorkspaceManager.ActiveWorkspaceId;
+            var workspaces = WorkspaceManager.CachedWorkspaces ?? new List<Models.WorkspaceInfo>();
+
+            PostToPage("workspaces", workspaces.Select(w => new
+            {
+                id = w.WorkspaceId,
+                name = w.Name,
+                type = w.Type,
+                role = w.CurrentUserRole,
+                memberCount = w.MemberCount,
+                isActive = w.WorkspaceId == activeId
+            }).ToList());
+        }
+
+        /// <summary>
+        /// { workspaceId }: makes it active, then downloads its scripts and lists them.
+        /// </summary>
+        public void HandleSwitchWorkspace(string payloadJson)
+        {
+            string workspaceId = (string)ParsePayload(payloadJson)?["workspaceId"];
+            if (string.IsNullOrWhiteSpace(workspaceId))
+                return;
+
+            DebugLogger.Info($"[WebViewBridge] Switching to workspace: {workspaceId}");
+            WorkspaceManager.SetActiveWorkspace(workspaceId);
+            SendWorkspacesToWeb();
+            SyncWorkspaceThenSendScripts(workspaceId);
+        }
+
+        /// <summary>
+        /// { name }: creates a team workspace and switches to it.
+        /// </summary>
+        public void HandleCreateWorkspace(string payloadJson)
+        {
+            string name = (string)ParsePayload(payloadJson)?["name"];
+            if (string.IsNullOrWhiteSpace(name))
+                return;
+
+            RunInBackground("createWorkspace", async () =>
+            {
+                try
+                {
+                    string workspaceId = await WorkspaceManager.CreateWorkspaceAsync(name.Trim());
+                    WorkspaceManager.SetActiveWorkspace(workspaceId);
+                    PostToPage("createWorkspaceResult", new { success = true, workspaceId, error = (string)null });
+                    SendWorkspacesToWeb();
+                    await DownloadWorkspaceAsync(workspaceId);
+                    SendScriptsToWeb(workspaceId);
+                }
+                catch (Exception ex)
+                {
+                    DebugLogger.Error($"[WebViewBridge] Create workspace failed: {ex.Message}");
+                    PostToPage("createWorkspaceResult", new { success = false, workspaceId = (string)null, error = ex.Message });
+                }
+            });
+        }
+
+        /// <summary>
+        /// { workspaceId }: the page deleted or left a workspace. Its local cache goes, the
+        /// personal workspace becomes active if it was the active one, and the list is reloaded.
+        /// </summary>
+        public void HandleWorkspaceRemoved(string payloadJson)
+        {
+            string workspaceId = (string)ParsePayload(payloadJson)?["workspaceId"];
+            if (string.IsNullOrWhiteSpace(workspaceId))
+                return;
+
+            RunInBackground("workspaceRemoved", async () =>
+            {
+                string cacheFolder = PluginPaths.GetWorkspaceCacheFolder(workspaceId);
+                if (Directory.Exists(cacheFolder)) Directory.Delete(cacheFolder, true);
+                if (WorkspaceManager.ActiveWorkspaceId == workspaceId)
+                    WorkspaceManager.SetActiveWorkspace(SharedState.CurrentUserUid);
+
+                try
+                {
+                    await WorkspaceManager.LoadUserWorkspacesAsync(SharedState.CurrentUserUid);
+                }
+                catch (Exception ex)
+                {
+                    DebugLogger.Warn($"[WebViewBridge] Workspace list reload failed: {ex.Message}");
+                }
+
+                SendWorkspacesToWeb();
+                SendScriptsToWeb(null);
+            });
+        }
+
+        /// <summary>
+        /// { email, role, workspaceId? }: invites a member to the workspace (the active one when
+        /// none is named).
+        /// </summary>
+        public void HandleInviteMember(string payloadJson)
+        {
+            var payload = ParsePayload(payloadJson);
+            string email = (string)payload?["email"];
+            string role = (string)payload?["role"];
+            string workspaceId = (string)payload?["workspaceId"] ?? WorkspaceManager.ActiveWorkspaceId;
+
+            RunInBackground("inviteMember", async () =>
+            {
+                try
+                {
+                    await WorkspaceManager.InviteMemberAsync(workspaceId, email, role);
+                    PostToPage("inviteResult", new { success = true, email, error = (string)null });
+                }
+                catch (Exception ex)
+                {
+                    DebugLogger.Error($"[WebViewBridge] Invite failed: {ex.Message}");
+                    PostToPage("inviteResult", new { success = false, email, error = ex.Message });
+                }
+            });
+        }
+
+        private void SyncWorkspaceThenSendScripts(string workspaceId)
+        {
+            RunInBackground("syncWorkspace", async () =>
+            {
+                await DownloadWorkspaceAsync(workspaceId);
+                SendScriptsToWeb(workspaceId);
+            });
+        }
+
+        /// <summary>
+        /// A failed download is only logged; the list then shows what the cache holds.
+        /// </summary>
+        private static async Task DownloadWorkspaceAsync(string workspaceId)
+        {
+            try
+            {
+                await WorkspaceSyncService.DownloadWorkspaceScriptsAsync(workspaceId);
+            }
+            catch (Exception ex)
+            {
+                DebugLogger.Warn($"[WebViewBridge] Workspace sync error for '{workspaceId}': {ex.Message}");
+            }
+        }
+
+        // ======================================================
+        //  Page messages: hotkeys
+        // ======================================================
+
+        /// <summary>
+        /// The page's hotkey map { scriptName: "K" } replaces hotkeys.json; a running listener
+        /// reloads it.
+        /// </summary>
+        public void HandleSyncHotkeys(string payloadJson)
+        {
+            var map = ParsePayload(payloadJson)?.ToObject<Dictionary<string, string>>() ?? new Dictionary<string, string>();
+            var hotkeys = map.Where(kv => !string.IsNullOrWhiteSpace(kv.Value))
+                             .ToDictionary(kv => kv.Key, kv => kv.Value.Trim());
+
+            Directory.CreateDirectory(Path.GetDirectoryName(KeyboardListener.HotkeysPath));
+            File.WriteAllText(KeyboardListener.HotkeysPath, JsonConvert.SerializeObject(hotkeys, Formatting.Indented));
+            DebugLogger.Info($"[WebViewBridge] hotkeys.json written ({hotkeys.Count} hotkeys)");
+
+            if (KeyboardListener.IsRunning)
+                KeyboardListener.ReloadConfiguration();
+        }
+
+        /// <summary>
+        /// { enabled }: starts or stops the hotkey listener and posts its state.
+        /// </summary>
+        public void HandleToggleHotkeys(string payloadJson)
+        {
+            bool enabled = (bool?)ParsePayload(payloadJson)?["enabled"] ?? !KeyboardListener.IsRunning;
+
+            if (enabled && !KeyboardListener.IsRunning)
+            {
+                var externalEvent = HotKeyManager.GetOrCreateEvent();
+                if (externalEvent != null)
+                    KeyboardListener.Start(externalEvent);
+                else
+                    DebugLogger.Error("[WebViewBridge] Cannot start hotkeys: HotKeyManager has no ExternalEvent");
+            }
+            else if (!enabled && KeyboardListener.IsRunning)
+            {
+                KeyboardListener.Stop();
+            }
+
+            PostToPage("hotkeysState", new { enabled = KeyboardListener.IsRunning });
+        }
+
+        /// <summary>
+        /// { suppressed }: while the web editor has focus, typed Ctrl+keys must not run scripts.
+        /// </summary>
+        public void HandleSetHotkeysSuppressed(string payloadJson)
+        {
+            KeyboardListener.IsSuppressed = (bool?)ParsePayload(payloadJson)?["suppressed"] ?? false;
+        }
+
+        // ======================================================
+        //  Page messages: sign-in (the Loader's AuthenticationManager by reflection)
+        // ======================================================
+
+        /// <summary>
+        /// { email, password }: signs in through the Loader.
+        /// </summary>
+        public void HandleLogin(string payloadJson)
+        {
+            var payload = ParsePayload(payloadJson);
+            string email = (string)payload?["email"];
+            string password = (string)payload?["password"];
+
+            RunInBackground("login", async () =>
+            {
+                var (ok, error) = await InvokeLoaderSignInAsync("AuthenticateAsync", email, password);
+                FinishSignIn(ok, error);
+            });
+        }
+
+        /// <summary>
+        /// { email, uid, idToken, refreshToken }: the page signed in itself; the Loader validates
+        /// and adopts that session.
+        /// </summary>
+        public void HandleLoginSuccess(string payloadJson)
+        {
+            var payload = ParsePayload(payloadJson);
+            string email = (string)payload?["email"];
+            string uid = (string)payload?["uid"];
+            string idToken = (string)payload?["idToken"];
+            string refreshToken = (string)payload?["refreshToken"];
+
+            RunInBackground("loginSuccess", async () =>
+            {
+                var (ok, error) = await InvokeLoaderSignInAsync("ApplyExternalLoginAsync", email, uid, idToken, refreshToken);
+                FinishSignIn(ok, error);
+            });
+        }
+
+        /// <summary>
+        /// Signs in with the saved session: the one the Loader already holds (restored at start-up),
+        /// else the Loader's persisted session (auth_session.dat).
+        /// </summary>
+        public void HandleCheckSavedCredentials()
+        {
+            RunInBackground("checkSavedCredentials", async () =>
+            {
+                var authType = SharedState.LoaderAssembly?.GetType("GarbeRa.AuthenticationManager");
+                bool loaderSignedIn = (bool?)authType?.GetProperty("IsAuthenticated", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) == true;
+                if (loaderSignedIn)
+                {
+                    FinishSignIn(true, null);
+                    return;
+                }
+
+                var (ok, error) = await InvokeLoaderSignInAsync("TryRestorePersistedSessionAsync");
+                if (ok)
+                {
+                    FinishSignIn(true, null);
+                }
+                else
+                {
+                    DebugLogger.Info($"[WebViewBridge] No saved session restored: {error ?? "<none>"}");
+                    PostUserInfo();
+                }
+            });
+        }
+
+        /// <summary>
+        /// { idToken }: the page's session refreshed its ID token; Core's calls use the new one.
+        /// </summary>
+        public void HandleTokenRefreshed(string payloadJson)
+        {
+            string idToken = (string)ParsePayload(payloadJson)?["idToken"];
+            if (string.IsNullOrEmpty(idToken) || !SharedState.IsAuthenticated)
+                return;
+
+            SharedState.AuthToken = idToken;
+            DebugLogger.Info("[WebViewBridge] Auth token refreshed from page");
+        }
+
+        /// <summary>
+        /// Signs out as the dockable pane does: hotkeys and invite polling stop, the Loader's
+        /// session and Core's SharedState are cleared, saved credentials are deleted.
+        /// </summary>
+        public void HandleLogout()
+        {
+            DebugLogger.Info("[WebViewBridge] Logout...");
+
+            if (KeyboardListener.IsRunning)
+                KeyboardListener.Stop();
+
+            WorkspaceNotificationListener.Stop();
+
+            try
+            {
+                var authType = SharedState.LoaderAssembly?.GetType("GarbeRa.AuthenticationManager");
+                authType?.GetMethod("Logout", BindingFlags.Public | BindingFlags.Static)?.Invoke(null, null);
+                DebugLogger.Info("[WebViewBridge] AuthenticationManager.Logout() called via reflection");
+            }
+            catch (Exception ex)
+            {
+                DebugLogger.Info($"[WebViewBridge] Reflection call failed: {ex.Message}");
+            }
+
+            SharedState.CurrentUserEmail = null;
+            SharedState.CurrentUserUid = null;
+            SharedState.AuthToken = null;
+            SharedState.IsAuthenticated = false;
+
+            try
+            {
+                string credFile = Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarbeRa", "login.dat");
+                if (File.Exists(credFile))
+                    File.Delete(credFile);
+            }
+            catch (Exception ex)
+            {
+                DebugLogger.Info($"[WebViewBridge] Could not delete login.dat: {ex.Message}");
+            }
+
+            PostUserInfo();
+            PostToPage("hotkeysState", new { enabled = KeyboardListener.IsRunning });
+            DebugLogger.Info("[WebViewBridge] Logout completed");
+        }
+
+        /// <summary>
+        /// Runs the Loader's installer update check and posts the version found ("" = none).
+        /// </summary>
+        public void HandleRequestUpdate()
+        {
+            RunInBackground("requestUpdate", async () =>
+            {
+                var method = SharedState.LoaderAssembly?.GetType("Application")
+                    ?.GetMethod("TriggerInstallerUpdateCheck", BindingFlags.Public | BindingFlags.Static);
+                string version = method == null ? "" : await (Task<string>)method.Invoke(null, null) ?? "";
+                PostToPage("updateStatus", new { available = !string.IsNullOrWhiteSpace(version), version });
+            });
+        }
+
+        /// <summary>
+        /// Calls a Loader AuthenticationManager method returning Task&lt;(bool Ok, string ErrorMessage)&gt;.
+        /// </summary>
+        private static async Task<(bool Ok, string ErrorMessage)> InvokeLoaderSignInAsync(string methodName, params object[] args)
+        {
+            var method = SharedState.LoaderAssembly?.GetType("GarbeRa.AuthenticationManager")
+                ?.GetMethod(methodName, BindingFlags.Public | BindingFlags.Static);
+            if (method == null)
+                return (false, "GarbeRa sign-in is not available.");
+
+            return await (Task<(bool, string)>)method.Invoke(null, args);
+        }
+
+        /// <summary>
+        /// After a Loader sign-in: Core takes over the Loader's session (which queues the
+        /// post-login start through PostLoginInitializer), follows the Loader's token refreshes,
+        /// and the page gets the user, workspaces and scripts.
+        /// </summary>
+        private void FinishSignIn(bool ok, string error)
+        {
+            if (ok)
+            {
+                var loaderAssembly = SharedState.LoaderAssembly;
+                CoreInitializer.ApplyAuthenticatedSessionFromLoader(loaderAssembly);
+                FollowLoaderTokenRefresh(loaderAssembly);
+                ok = SharedState.IsAuthenticated;
+                if (!ok) error = "The signed-in session could not be applied.";
+            }
+
+            DebugLogger.Info($"[WebViewBridge] Sign-in finished | ok={ok} error='{error ?? "<none>"}'");
+            PostToPage("loginResult", new { success = ok, error });
+            PostUserInfo();
+            if (!ok)
+                return;
+
+            SendWorkspacesToWeb();
+            SyncWorkspaceThenSendScripts(WorkspaceManager.ActiveWorkspaceId);
+        }
+
+        /// <summary>
+        /// The Loader refreshes the ID token into its own SharedState and then calls its
+        /// SharedState.OnAuthTokenRefreshed; Core's SharedState is a separate copy, so it is
+        /// handed the new token through that callback.
+        /// </summary>
+        private static void FollowLoaderTokenRefresh(Assembly loaderAssembly)
+        {
+            var callback = loaderAssembly?.GetType("GarbeRa.SharedState")
+                ?.GetProperty("OnAuthTokenRefreshed", BindingFlags.Public | BindingFlags.Static);
+            callback?.SetValue(null, new Action<string>(token => SharedState.AuthToken = token));
+        }
+
+        private static void PostUserInfo()
+        {
+            PostToPage("userInfo", new
+            {
+                email = SharedState.CurrentUserEmail ?? "",
+                uid = SharedState.CurrentUserUid ?? "",
+                isAuthenticated = SharedState.IsAuthenticated
+            });
+        }
+
+        // ======================================================
+        //  Helpers
+        // ======================================================
+
+        private static JObject ParsePayload(string payloadJson)
+        {
+            if (string.IsNullOrWhiteSpace(payloadJson))
+                return null;
+            return JToken.Parse(payloadJson) as JObject;
+        }
+
+        private static Dictionary<string, string> LoadHotkeys()
+        {
+            try
+            {
+                if (File.Exists(KeyboardListener.HotkeysPath))
+                    return JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(KeyboardListener.HotkeysPath))
+                        ?? new Dictionary<string, string>();
+            }
+            catch (Exception ex)
+            {
+                DebugLogger.Warn($"[WebViewBridge] hotkeys.json unreadable: {ex.Message}");
+            }
+            return new Dictionary<string, string>();
+        }
+
+        /// <summary>
+        /// Page messages arrive on the UI thread; server work runs off it and reports its own
+        /// failures.
+        /// </summary>
+        private static void RunInBackground(string operation, Func<Task> work)
+        {
+            Task.Run(async () =>
+            {
+                try
+                {
+                    await work();
+                }
+                catch (Exception ex)
+                {
+                    DebugLogger.Error($"[WebViewBridge] {operation} failed: {ex.GetType().Name}: {ex.Message}");
+                    PostToPage("error", new { operation, message = ex.Message });
+                }
+            });
+        }
+
+        /// <summary>
+        /// Tells the page through the open pane; with no pane there is no page to tell.
+        /// </summary>
+        private static void PostToPage(string type, object data)
+        {
+            var pane = WebViewScriptManagerPane._instance;
+            if (pane == null)
+            {
+                DebugLogger.Info($"[WebViewBridge] '{type}' not posted: WebView pane is not open");
+                return;
+            }
+
+            pane.PostMessage(type, data);
+        }
+    }
+}
