@@ -1,0 +1,66 @@
+extern alias core;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using CoreSharedState = core::GarbeRa.SharedState;
+
+namespace GarbeRa.Tests.EndToEnd;
+
+/// <summary>The rules the MCP path rests on: one run per task, the right session, the right model.</summary>
+[Collection("ProcessState")]
+public class McpRulesTests : IClassFixture<McpSession>
+{
+    private readonly McpSession _mcp;
+
+    public McpRulesTests(McpSession mcp) => _mcp = mcp;
+
+    private static string NewTaskId() => "e2e-" + Guid.NewGuid().ToString("N");
+
+    [Fact]
+    public async Task ATaskIdIsRefusedWhileItIsInFlight()
+    {
+        string taskId = NewTaskId();
+        var slow = Task.Run(() => _mcp.Run("execute_python_code",
+            new { code = "import json, time\ntime.sleep(3)\nresult_json = json.dumps({'result': 'slept'})" }, new { task_id = taskId }));
+        Assert.True(SpinWait.SpinUntil(() => core::CommandExecutor.PendingCommand != null, 20000));
+        var again = JObject.FromObject(new { action = "list_python_scripts", task_id = taskId, parameters = new { } });
+        Assert.False(core::CommandExecutor.TryQueueCommand(again, out string reason));
+        Assert.Equal("duplicate task_id '" + taskId + "' is already in flight", reason);
+        Assert.Equal("slept", (string)(await slow)["result"]);
+    }
+
+    [Fact]
+    public void ACommandForAnotherSession_IsIgnoredByTheListener_AndRefusedByTheExecutor()
+    {
+        var ignored = _mcp.Submit("list_python_scripts", envelope: new { target_session_id = "other-session" }, timeout: 4);
+        Assert.Equal("pending", (string)ignored["status"]);
+        Assert.Equal(0, (int)McpSession.Get("/sessions/" + Uri.EscapeDataString(_mcp.SessionId))["queued"]);
+
+        string taskId = NewTaskId();
+        var command = JObject.FromObject(new { action = "list_python_scripts", task_id = taskId, target_session_id = "other-session", parameters = new { } });
+        Assert.True(core::CommandExecutor.TryQueueCommand(command, out _));
+        Assert.True(core::MCPListenerCommand.TriggerExecution());
+        var refused = McpSession.Get("/assistant/responses/" + taskId + "?timeout=30")["response"];
+        Assert.Equal(("target_session_mismatch", "other-session"), ((string)refused["data"]["error"], (string)refused["data"]["expected_session_id"]));
+    }
+
+    [Fact]
+    public void ACommandForAnotherModelIsRefused()
+    {
+        var r = _mcp.Run("list_python_scripts", envelope: new { target_document_id = _mcp.Doc.GetHashCode() + 1, target_document_title = "Old" });
+        Assert.Equal(("target_document_changed", "Old", "Tower"),
+            ((string)r["data"]["error"], (string)r["data"]["expected_document"], (string)r["data"]["current_document"]));
+    }
+}
+
+[Collection("ProcessState")]
+public class McpStopTests
+{
+    [Fact]
+    public void StopMcp_UnregistersTheSessionAndSignsOut()
+    {
+        using var mcp = new McpSession();
+        core::MCPListenerCommand.StopMCP();
+        Assert.False(mcp.IsRegistered());
+        Assert.False(core::GarbeRa.PersistentListener.IsRunning || CoreSharedState.IsAuthenticated);
+    }
+}
