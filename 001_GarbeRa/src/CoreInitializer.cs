@@ -654,6 +654,18 @@ public static class CoreInitializer
     }
 
     /// <summary>
+    /// The Loader refreshes the ID token into its own SharedState and then calls its
+    /// SharedState.OnAuthTokenRefreshed; Core's SharedState is a separate copy, so it is
+    /// handed the new token through that callback.
+    /// </summary>
+    private static void FollowLoaderTokenRefresh(Assembly loaderAssembly)
+    {
+        var callback = loaderAssembly?.GetType("GarbeRa.SharedState")
+            ?.GetProperty("OnAuthTokenRefreshed", BindingFlags.Public | BindingFlags.Static);
+        callback?.SetValue(null, new Action<string>(token => SharedState.AuthToken = token));
+    }
+
+    /// <summary>
     /// Main initialization method - called from GarbeRaLoader after login
     /// </summary>
     public static void Initialize(UIControlledApplication uiApp, string userEmail, Assembly loaderAssembly, string uid, string authToken)
@@ -793,6 +805,7 @@ public static class CoreInitializer
             SharedState.AuthToken = token;
             SharedState.IsAuthenticated = true;
             SharedState.LoaderAssembly = loaderAssembly;
+            FollowLoaderTokenRefresh(loaderAssembly);
             DebugLogger.Info($"[CoreInitializer] Core SharedState applied from Loader startup restore | email='{email}' uid='{uid}' hasToken={!string.IsNullOrEmpty(token)}");
 
             // The result of the workspace sync is ignored. Post-login initialization is queued

@@ -889,7 +889,6 @@ namespace GarbeRa
             {
                 var loaderAssembly = SharedState.LoaderAssembly;
                 CoreInitializer.ApplyAuthenticatedSessionFromLoader(loaderAssembly);
-                FollowLoaderTokenRefresh(loaderAssembly);
                 ok = SharedState.IsAuthenticated;
                 if (!ok) error = "The signed-in session could not be applied.";
             }
@@ -902,18 +901,6 @@ namespace GarbeRa
 
             SendWorkspacesToWeb();
             SyncWorkspaceThenSendScripts(WorkspaceManager.ActiveWorkspaceId);
-        }
-
-        /// <summary>
-        /// The Loader refreshes the ID token into its own SharedState and then calls its
-        /// SharedState.OnAuthTokenRefreshed; Core's SharedState is a separate copy, so it is
-        /// handed the new token through that callback.
-        /// </summary>
-        private static void FollowLoaderTokenRefresh(Assembly loaderAssembly)
-        {
-            var callback = loaderAssembly?.GetType("GarbeRa.SharedState")
-                ?.GetProperty("OnAuthTokenRefreshed", BindingFlags.Public | BindingFlags.Static);
-            callback?.SetValue(null, new Action<string>(token => SharedState.AuthToken = token));
         }
 
         private static void PostUserInfo()

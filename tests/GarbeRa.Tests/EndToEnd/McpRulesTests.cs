@@ -21,7 +21,7 @@ public class McpRulesTests : IClassFixture<McpSession>
         string taskId = NewTaskId();
         var slow = Task.Run(() => _mcp.Run("execute_python_code",
             new { code = "import json, time\ntime.sleep(3)\nresult_json = json.dumps({'result': 'slept'})" }, new { task_id = taskId }));
-        Assert.True(SpinWait.SpinUntil(() => core::CommandExecutor.PendingCommand != null, 20000));
+        Assert.True(SpinWait.SpinUntil(() => (string)(core::CommandExecutor.PendingCommand as JObject)?["task_id"] == taskId, 20000));
         var again = JObject.FromObject(new { action = "list_python_scripts", task_id = taskId, parameters = new { } });
         Assert.False(core::CommandExecutor.TryQueueCommand(again, out string reason));
         Assert.Equal("duplicate task_id '" + taskId + "' is already in flight", reason);
@@ -35,6 +35,7 @@ public class McpRulesTests : IClassFixture<McpSession>
         Assert.Equal("pending", (string)ignored["status"]);
         Assert.Equal(0, (int)McpSession.Get("/sessions/" + Uri.EscapeDataString(_mcp.SessionId))["queued"]);
 
+        Autodesk.Revit.UI.ApiThread.WaitForIdle(TimeSpan.FromSeconds(10)); // the last command's slot is freed after its response
         string taskId = NewTaskId();
         var command = JObject.FromObject(new { action = "list_python_scripts", task_id = taskId, target_session_id = "other-session", parameters = new { } });
         Assert.True(core::CommandExecutor.TryQueueCommand(command, out _));

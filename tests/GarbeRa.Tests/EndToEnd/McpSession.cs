@@ -103,7 +103,6 @@ public sealed class McpSession : IDisposable
     {
         core::MCPListenerCommand.StopMCP();
         ApiThread.WaitForIdle(TimeSpan.FromSeconds(30));
-        foreach (var f in Directory.GetFiles(Path.Combine(_dir.Path, "C:\\GarbeRa/logs"))) File.Copy(f, "/tmp/e2e-log-" + Guid.NewGuid().ToString("N")[..6] + ".log");
         _dir.Dispose();
     }
 }
