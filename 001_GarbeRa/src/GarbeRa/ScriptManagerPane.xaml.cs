@@ -1219,29 +1219,33 @@ namespace GarbeRa
         //  New Tool — open editor with TOOL_META template
         // ======================================================
 
+        /// <summary>
+        /// The New Tool template. It starts with TOOL_META, so ExtractDescription reads its
+        /// "description" field. The string uses CRLF line endings.
+        /// </summary>
+        internal const string NewToolTemplate = "# TOOL_META_START\r\n" +
+            "#   {\r\n" +
+            "#     \"name\": \"my_tool\",\r\n" +
+            "#     \"description\": \"Description of what this tool does\",\r\n" +
+            "#     \"tags\": [],\r\n" +
+            "#     \"inputSchema\": {\r\n" +
+            "#       \"type\": \"object\",\r\n" +
+            "#       \"properties\": {},\r\n" +
+            "#       \"required\": []\r\n" +
+            "#     }\r\n" +
+            "#   }\r\n" +
+            "# TOOL_META_END\r\n" +
+            "import json\r\n" +
+            "from Autodesk.Revit.DB import *\r\n" +
+            "# Your code here\r\n" +
+            "result_json = json.dumps({\r\n" +
+            "    'result': 'Tool executed successfully',\r\n" +
+            "    'data': {}\r\n" +
+            "})";
+
         private void NewToolButton_Click(object sender, RoutedEventArgs e)
         {
-            // The template starts with TOOL_META, so ExtractDescription reads its "description"
-            // field. The string uses CRLF line endings.
-            string template = "# TOOL_META_START\r\n" +
-                "#   {\r\n" +
-                "#     \"name\": \"my_tool\",\r\n" +
-                "#     \"description\": \"Description of what this tool does\",\r\n" +
-                "#     \"tags\": [],\r\n" +
-                "#     \"inputSchema\": {\r\n" +
-                "#       \"type\": \"object\",\r\n" +
-                "#       \"properties\": {},\r\n" +
-                "#       \"required\": []\r\n" +
-                "#     }\r\n" +
-                "#   }\r\n" +
-                "# TOOL_META_END\r\n" +
-                "import json\r\n" +
-                "from Autodesk.Revit.DB import *\r\n" +
-                "# Your code here\r\n" +
-                "result_json = json.dumps({\r\n" +
-                "    'result': 'Tool executed successfully',\r\n" +
-                "    'data': {}\r\n" +
-                "})";
+            string template = NewToolTemplate;
 
             try
             {

@@ -359,27 +359,7 @@ namespace GarbeRa
         /// </summary>
         public void HandleNewTool()
         {
-            string template = "# TOOL_META_START\r\n" +
-                "#   {\r\n" +
-                "#     \"name\": \"my_tool\",\r\n" +
-                "#     \"description\": \"Description of what this tool does\",\r\n" +
-                "#     \"tags\": [],\r\n" +
-                "#     \"inputSchema\": {\r\n" +
-                "#       \"type\": \"object\",\r\n" +
-                "#       \"properties\": {},\r\n" +
-                "#       \"required\": []\r\n" +
-                "#     }\r\n" +
-                "#   }\r\n" +
-                "# TOOL_META_END\r\n" +
-                "import json\r\n" +
-                "from Autodesk.Revit.DB import *\r\n" +
-                "# Your code here\r\n" +
-                "result_json = json.dumps({\r\n" +
-                "    'result': 'Tool executed successfully',\r\n" +
-                "    'data': {}\r\n" +
-                "})";
-
-            OpenEditorInWeb(Guid.NewGuid().ToString(), "New Human Tool", template, null, null, null);
+            OpenEditorInWeb(Guid.NewGuid().ToString(), "New Human Tool", ScriptManagerPane.NewToolTemplate, null, null, null);
         }
 
         /// <summary>
