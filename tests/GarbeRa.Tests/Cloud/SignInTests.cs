@@ -1,3 +1,4 @@
+extern alias core;
 using GarbeRa.Services;
 using Xunit;
 
@@ -84,8 +85,8 @@ public class SignInTests
         using var dir = new TempCurrentDirectory();
         var user = await CloudStandIn.NewUserAsync();
         Assert.True((await AuthenticationManager.ApplyExternalLoginAsync(user.Email, user.Uid, user.IdToken, user.RefreshToken)).Ok);
-        string announced = null;
-        SharedState.OnAuthTokenRefreshed = t => announced = t;
+        // Core takes the Loader's session over and follows its token refreshes.
+        core::CoreInitializer.ApplyAuthenticatedSessionFromLoader(typeof(AuthenticationManager).Assembly);
         try
         {
             await CloudStandIn.WaitForStartupSyncAsync();
@@ -94,7 +95,7 @@ public class SignInTests
             Assert.NotEqual(user.IdToken, fresh);
             Assert.Equal(fresh, SharedState.AuthToken);
             Assert.Equal(fresh, AuthenticationManager.GetAuthToken());
-            Assert.Equal(fresh, announced);
+            Assert.Equal(fresh, core::GarbeRa.SharedState.AuthToken);
             Assert.Equal(user.Uid, (await BackendApiClient.GetMeAsync(fresh)).AccountUid);
         }
         finally
