@@ -29,6 +29,17 @@ internal static class CloudStandIn
         return new Account(email, password, (string)body["localId"]!, (string)body["idToken"]!, (string)body["refreshToken"]!);
     }
 
+    /// <summary>
+    /// Grants alice update access up to 4.2.0: the stand-in's accounts start without it, so only a
+    /// test's own call opens the update gate.
+    /// </summary>
+    public static Task GrantAliceUpdateAccessAsync() =>
+        PutDocumentAsync("accounts/uid-alice", new
+        {
+            email = "alice@example.com", plan = "free", status = "active", bootstrapCompleted = true,
+            updateAccess = new { allowed = true, targetVersion = "4.2.0" }
+        });
+
     /// <summary>A new, email-verified user with no account yet (the product bootstraps it).</summary>
     public static async Task<Account> NewUserAsync()
     {

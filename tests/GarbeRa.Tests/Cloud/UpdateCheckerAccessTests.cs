@@ -14,6 +14,7 @@ public class UpdateCheckerAccessTests
     [InlineData("alice@example.com", "alice-pass-1", "uid-bob", false, null)] // the answer is for another uid
     public async Task GetUpdateAccessAsync_JudgesTheBackendAnswer(string email, string password, string claimedUid, bool allowed, string target)
     {
+        await CloudStandIn.GrantAliceUpdateAccessAsync();
         var account = await CloudStandIn.SignInAsync(email, password);
         var access = await Authorization().GetUpdateAccessAsync(new RestoredSession(claimedUid ?? account.Uid, account.IdToken), CancellationToken.None);
         Assert.Equal(new UpdateAccess(allowed, target), access);

@@ -18,6 +18,7 @@ public class UpdateTests
     {
         using var dir = new TempCurrentDirectory();
         ConfigReader.InvalidateCache();
+        await CloudStandIn.GrantAliceUpdateAccessAsync();
         CloudStandIn.Use(await CloudStandIn.SignInAsync("alice@example.com", "alice-pass-1"));
         var manifest = JsonNode.Parse(await CloudStandIn.DownloadAsync(ManifestUrl))!;
 
@@ -39,6 +40,7 @@ public class UpdateTests
     {
         using var dir = new TempCurrentDirectory();
         ConfigReader.InvalidateCache();
+        await CloudStandIn.GrantAliceUpdateAccessAsync();
         CloudStandIn.Use(await CloudStandIn.SignInAsync(email, password));
         byte[] original = await CloudStandIn.DownloadAsync(ManifestUrl);
         var manifest = JsonNode.Parse(original)!;
