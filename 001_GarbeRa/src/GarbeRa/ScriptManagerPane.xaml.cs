@@ -253,7 +253,7 @@ namespace GarbeRa
         //  Extract description from code (supports TOOL_META)
         // ======================================================
 
-        private string ExtractDescription(string code)
+        internal static string ExtractDescription(string code)
         {
             // Check for TOOL_META description
             var metaMatch = Regex.Match(code, @"""description""\s*:\s*""([^""]+)""");

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -405,7 +404,7 @@ namespace GarbeRa
         {
             workspaceId = workspaceId ?? WorkspaceManager.ActiveWorkspaceId;
             string folder = PluginPaths.GetWorkspaceCacheFolder(workspaceId);
-            var hotkeys = LoadHotkeys();
+            var hotkeys = KeyboardListener.LoadBindings();
             var scripts = new List<object>();
 
             if (Directory.Exists(folder))
@@ -449,26 +448,10 @@ namespace GarbeRa
                 name,
                 workspaceId,
                 action,
-                description = ExtractDescription(code),
+                description = ScriptManagerPane.ExtractDescription(code),
                 tags = FlowEditor.ToolMetaParser.GetTags(toolMeta),
                 hotkey = hotkeys.TryGetValue(name, out var key) ? key : ""
             };
-        }
-
-        /// <summary>
-        /// The TOOL_META description, else the first comment line.
-        /// </summary>
-        private static string ExtractDescription(string code)
-        {
-            var metaMatch = Regex.Match(code, @"""description""\s*:\s*""([^""]+)""");
-            if (metaMatch.Success)
-                return metaMatch.Groups[1].Value;
-
-            var match = Regex.Match(code, @"^\s*#\s*(.+)$", RegexOptions.Multiline);
-            if (match.Success && !match.Groups[1].Value.StartsWith("TOOL_META"))
-                return match.Groups[1].Value;
-
-            return "No description available";
         }
 
         /// <summary>
@@ -902,21 +885,6 @@ namespace GarbeRa
             if (string.IsNullOrWhiteSpace(payloadJson))
                 return null;
             return JToken.Parse(payloadJson) as JObject;
-        }
-
-        private static Dictionary<string, string> LoadHotkeys()
-        {
-            try
-            {
-                if (File.Exists(KeyboardListener.HotkeysPath))
-                    return JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(KeyboardListener.HotkeysPath))
-                        ?? new Dictionary<string, string>();
-            }
-            catch (Exception ex)
-            {
-                DebugLogger.Warn($"[WebViewBridge] hotkeys.json unreadable: {ex.Message}");
-            }
-            return new Dictionary<string, string>();
         }
 
         /// <summary>
