@@ -1,6 +1,6 @@
 // Stand-in (test infrastructure, not product code): test-only controls of the cloud stand-in,
-// served on its plain-http admin port only (CLOUD_STANDIN_URL): reset to the seed, inspect the
-// state, and replace Storage objects, Firestore documents or sign-in users for one test.
+// served on its plain-http admin port only (CLOUD_STANDIN_URL): replace Storage objects,
+// Firestore documents or sign-in users for one test.
 using System.Text.Json.Nodes;
 
 namespace CloudStandIn;
@@ -8,13 +8,8 @@ namespace CloudStandIn;
 public sealed class AdminEndpoints
 {
     private readonly CloudState _state;
-    private readonly BrokerEndpoints _broker;
 
-    public AdminEndpoints(CloudState state, BrokerEndpoints broker)
-    {
-        _state = state;
-        _broker = broker;
-    }
+    public AdminEndpoints(CloudState state) => _state = state;
 
     private static Task Error(HttpContext ctx, int status, string message) =>
         Http.Json(ctx, status, new JsonObject { ["error"] = message });
@@ -27,25 +22,6 @@ public sealed class AdminEndpoints
         string method = ctx.Request.Method.ToUpperInvariant();
         string what = seg.Length > 1 ? seg[1] : "";
 
-        if (method == "POST" && what == "reset" && seg.Length == 2)
-        {
-            _state.Reset();
-            await Http.Json(ctx, 200, new JsonObject { ["status"] = "reset" });
-            return true;
-        }
-        if (method == "POST" && what == "broker" && seg.Length == 3 && seg[2] == "reset")
-        {
-            _broker.Reset();
-            await Http.Json(ctx, 200, new JsonObject { ["status"] = "reset" });
-            return true;
-        }
-        if (method == "GET" && what == "state" && seg.Length == 2)
-        {
-            JsonObject dump;
-            lock (_state.Gate) dump = _state.Dump();
-            await Http.Json(ctx, 200, dump);
-            return true;
-        }
         if (what == "storage" && seg.Length >= 4)
         {
             // /admin/storage/{bucket}/{object path...}
@@ -59,13 +35,6 @@ public sealed class AdminEndpoints
                 bool auth = ctx.Request.Query["auth"] == "true";
                 lock (_state.Gate) _state.PutObject(bucket, name, buffer.ToArray(), string.IsNullOrEmpty(type) ? null : type, auth);
                 await Http.Json(ctx, 200, new JsonObject { ["bucket"] = bucket, ["name"] = name, ["size"] = buffer.Length, ["sha256"] = CloudState.Sha256(buffer.ToArray()), ["url"] = CloudState.ObjectUrl(bucket, name) });
-                return true;
-            }
-            if (method == "DELETE")
-            {
-                bool removed;
-                lock (_state.Gate) removed = _state.Objects.Remove(CloudState.ObjectKey(bucket, name));
-                await Http.Json(ctx, removed ? 200 : 404, new JsonObject { ["deleted"] = removed });
                 return true;
             }
         }
@@ -87,21 +56,6 @@ public sealed class AdminEndpoints
                     await Http.Json(ctx, 200, stored);
                 }
                 catch (InvalidOperationException e) { await Error(ctx, 400, e.Message); }
-                return true;
-            }
-            if (method == "DELETE")
-            {
-                bool removed;
-                lock (_state.Gate) removed = _state.Docs.Remove(path);
-                await Http.Json(ctx, removed ? 200 : 404, new JsonObject { ["deleted"] = removed });
-                return true;
-            }
-            if (method == "GET")
-            {
-                JsonObject? doc;
-                lock (_state.Gate) doc = (JsonObject?)_state.Doc(path)?.DeepClone();
-                if (doc == null) await Error(ctx, 404, "No such document.");
-                else await Http.Json(ctx, 200, doc);
                 return true;
             }
         }

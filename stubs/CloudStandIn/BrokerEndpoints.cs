@@ -34,18 +34,6 @@ public sealed class BrokerEndpoints
     private static Task Error(HttpContext ctx, int status, string code, string message) =>
         Http.Json(ctx, status, new JsonObject { ["error"] = code, ["message"] = message });
 
-    public void Reset()
-    {
-        lock (_gate)
-        {
-            _sessions.Clear();
-            _responses.Clear();
-            _responseCounts.Clear();
-            foreach (var w in _waiters.Values) w.TrySetCanceled();
-            _waiters.Clear();
-        }
-    }
-
     /// <summary>Answers a broker route; false when the path is not one of them.</summary>
     public async Task<bool> TryHandle(HttpContext ctx)
     {

@@ -261,18 +261,4 @@ public sealed class CloudState
     }
 
     public static string NewId(string prefix) => prefix + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
-
-    /// <summary>A debug dump of the whole state (admin endpoint).</summary>
-    public JsonObject Dump()
-    {
-        var docs = new JsonObject();
-        foreach (var (path, doc) in Docs) docs[path] = doc.Data.DeepClone();
-        var objects = new JsonObject();
-        foreach (var (key, obj) in Objects)
-            objects[key.Replace('\n', '/')] = new JsonObject { ["size"] = obj.Data.Length, ["sha256"] = Sha256(obj.Data), ["contentType"] = obj.ContentType, ["auth"] = obj.RequiresAuth };
-        var users = new JsonArray();
-        foreach (var u in Users.Values)
-            users.Add(new JsonObject { ["uid"] = u.Uid, ["email"] = u.Email, ["emailVerified"] = u.EmailVerified, ["disabled"] = u.Disabled });
-        return new JsonObject { ["users"] = users, ["firestore"] = docs, ["storage"] = objects };
-    }
 }

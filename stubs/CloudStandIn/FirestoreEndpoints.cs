@@ -2,8 +2,8 @@
 // them: GET /v1/projects/{project}/databases/(default)/documents/{path} for one document
 // ({name, fields, createTime, updateTime}; 404 when missing) or a collection's list page
 // ({documents, nextPageToken}; pageSize, pageToken). Reads need a signed-in user's bearer token
-// and follow the access the data implies: updates/* for any signed-in user, accounts/{uid} and
-// user_workspaces/{uid} for that user, workspaces/{id}/** for its members.
+// and follow the access the data implies: updates/* for any signed-in user, user_workspaces/{uid}
+// for that user, workspaces/{id}/** for its members.
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -127,14 +127,10 @@ public sealed class FirestoreEndpoints
         {
             case "updates":
                 return true;
-            case "accounts":
             case "user_workspaces":
                 return path.Length == 2 && path[1] == user.Uid;
             case "workspaces":
                 return IsMemberOrMissing(user, path[1]);
-            case "invites":
-                var invite = _state.Doc("invites/" + path[1]);
-                return invite == null || string.Equals((string?)invite["email"], user.Email, StringComparison.OrdinalIgnoreCase);
             default:
                 return false;
         }

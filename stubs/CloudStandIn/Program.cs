@@ -59,7 +59,7 @@ var backend = new BackendEndpoints(state);
 var firestore = new FirestoreEndpoints(state);
 var storage = new StorageEndpoints(state);
 var broker = new BrokerEndpoints();
-var admin = new AdminEndpoints(state, broker);
+var admin = new AdminEndpoints(state);
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = Array.Empty<string>(), ContentRootPath = AppContext.BaseDirectory });
 builder.Logging.ClearProviders();

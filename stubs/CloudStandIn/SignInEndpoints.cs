@@ -1,8 +1,8 @@
 // Stand-in (test infrastructure, not product code): the sign-in servers as the product calls them.
 // identitytoolkit: POST /v1/accounts:signInWithPassword, /v1/accounts:signUp (JSON {email,
-// password, returnSecureToken}) and /v1/accounts:lookup ({idToken}); securetoken: POST
-// /v1/token (form grant_type=refresh_token, refresh_token). ID tokens are opaque random strings
-// the stand-in maps to a user; errors use the {"error":{"code","message","status"}} envelope.
+// password, returnSecureToken}); securetoken: POST /v1/token (form grant_type=refresh_token,
+// refresh_token). ID tokens are opaque random strings the stand-in maps to a user; errors use
+// the {"error":{"code","message","status"}} envelope.
 using System.Text.Json.Nodes;
 
 namespace CloudStandIn;
@@ -99,32 +99,6 @@ public sealed class SignInEndpoints
                 await Http.Json(ctx, 200, answer);
                 return;
             }
-            case "/v1/accounts:lookup":
-            {
-                JsonObject? answer = null;
-                lock (_state.Gate)
-                {
-                    var user = _state.UserForIdToken((string?)body["idToken"]);
-                    if (user != null)
-                    {
-                        answer = new JsonObject
-                        {
-                            ["kind"] = "identitytoolkit#GetAccountInfoResponse",
-                            ["users"] = new JsonArray(new JsonObject
-                            {
-                                ["localId"] = user.Uid,
-                                ["email"] = user.Email,
-                                ["emailVerified"] = user.EmailVerified,
-                                ["disabled"] = user.Disabled,
-                                ["providerUserInfo"] = new JsonArray(new JsonObject { ["providerId"] = "password", ["email"] = user.Email, ["federatedId"] = user.Email, ["rawId"] = user.Email })
-                            })
-                        };
-                    }
-                }
-                if (answer == null) { await Error(ctx, 400, "INVALID_ID_TOKEN"); return; }
-                await Http.Json(ctx, 200, answer);
-                return;
-            }
             default:
                 await Error(ctx, 404, "Not Found", "NOT_FOUND");
                 return;
@@ -135,19 +109,9 @@ public sealed class SignInEndpoints
     {
         if (Http.RawPath(ctx) != "/v1/token" || !HttpMethods.IsPost(ctx.Request.Method)) { await Error(ctx, 404, "Not Found", "NOT_FOUND"); return; }
         if (!HasKey(ctx)) { await Error(ctx, 403, "API key not valid. Please pass a valid API key.", "PERMISSION_DENIED"); return; }
-        string? grantType, refreshToken;
-        if (ctx.Request.HasFormContentType)
-        {
-            var form = await ctx.Request.ReadFormAsync();
-            grantType = form["grant_type"];
-            refreshToken = form["refresh_token"];
-        }
-        else
-        {
-            var body = Http.ParseObject(await Http.BodyText(ctx)) ?? new JsonObject();
-            grantType = (string?)body["grant_type"] ?? (string?)body["grantType"];
-            refreshToken = (string?)body["refresh_token"] ?? (string?)body["refreshToken"];
-        }
+        if (!ctx.Request.HasFormContentType) { await Error(ctx, 400, "INVALID_GRANT_TYPE"); return; }
+        var form = await ctx.Request.ReadFormAsync();
+        string? grantType = form["grant_type"], refreshToken = form["refresh_token"];
         if (string.IsNullOrEmpty(grantType)) { await Error(ctx, 400, "MISSING_GRANT_TYPE"); return; }
         if (grantType != "refresh_token") { await Error(ctx, 400, "INVALID_GRANT_TYPE"); return; }
         if (string.IsNullOrEmpty(refreshToken)) { await Error(ctx, 400, "MISSING_REFRESH_TOKEN"); return; }

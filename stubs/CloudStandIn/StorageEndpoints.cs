@@ -1,7 +1,6 @@
 // Stand-in (test infrastructure, not product code): Storage downloads as the product makes them:
 // GET /v0/b/{bucket}/o/{url-encoded object}?alt=media gives the stored bytes (Content-Length
-// set); without alt=media it gives the object's metadata. Objects marked "auth" in the seed need
-// a signed-in user's bearer token.
+// set). Objects marked "auth" in the seed need a signed-in user's bearer token.
 using System.Text.Json.Nodes;
 
 namespace CloudStandIn;
@@ -24,7 +23,7 @@ public sealed class StorageEndpoints
             await Error(ctx, 404, "Not Found.");
             return;
         }
-        if (!HttpMethods.IsGet(ctx.Request.Method) && !HttpMethods.IsHead(ctx.Request.Method))
+        if (!HttpMethods.IsGet(ctx.Request.Method))
         {
             await Error(ctx, 405, "The stand-in serves Storage downloads only.");
             return;
@@ -42,23 +41,9 @@ public sealed class StorageEndpoints
         if (obj == null) { await Error(ctx, 404, "Not Found."); return; }
         if (!authorised) { await Error(ctx, 403, "Permission denied. Could not perform this operation"); return; }
 
-        if (ctx.Request.Query["alt"] == "media")
-        {
-            ctx.Response.StatusCode = 200;
-            ctx.Response.ContentType = obj.ContentType;
-            ctx.Response.ContentLength = obj.Data.Length;
-            if (!HttpMethods.IsHead(ctx.Request.Method)) await ctx.Response.Body.WriteAsync(obj.Data);
-            return;
-        }
-        await Http.Json(ctx, 200, new JsonObject
-        {
-            ["name"] = name,
-            ["bucket"] = bucket,
-            ["generation"] = obj.Updated.Ticks.ToString(),
-            ["contentType"] = obj.ContentType,
-            ["size"] = obj.Data.Length.ToString(),
-            ["updated"] = FirestoreValues.FormatTime(obj.Updated),
-            ["sha256"] = CloudState.Sha256(obj.Data)
-        });
+        ctx.Response.StatusCode = 200;
+        ctx.Response.ContentType = obj.ContentType;
+        ctx.Response.ContentLength = obj.Data.Length;
+        await ctx.Response.Body.WriteAsync(obj.Data);
     }
 }

@@ -138,24 +138,13 @@ namespace GarbeRa.Services
             switch (typed.Name)
             {
                 case "stringValue":
-                case "referenceValue":
                     return (string)v;
                 case "integerValue":
                     return long.Parse((string)v, CultureInfo.InvariantCulture);
-                case "doubleValue":
-                    return (double)v;
                 case "booleanValue":
                     return (bool)v;
                 case "timestampValue":
                     return DateTime.Parse((string)v, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
-                case "bytesValue":
-                    return Convert.FromBase64String((string)v);
-                case "geoPointValue":
-                    return new Dictionary<string, object>(StringComparer.Ordinal)
-                    {
-                        ["latitude"] = (double?)v["latitude"] ?? 0d,
-                        ["longitude"] = (double?)v["longitude"] ?? 0d
-                    };
                 case "arrayValue":
                     return (v["values"] as JArray)?.Select(item => DecodeValue(item as JObject)).ToList() ?? new List<object>();
                 case "mapValue":

@@ -21,9 +21,6 @@ namespace GarbeRa.UpdateChecker;
 /// </summary>
 internal sealed class PersistentAuthSession
 {
-    [JsonPropertyName("email")]
-    public string? Email { get; set; }
-
     [JsonPropertyName("uid")]
     public string? Uid { get; set; }
 

@@ -21,8 +21,6 @@ public class DocumentSet : IEnumerable
 
     public int Size { get { lock (_documents) return _documents.Count; } }
 
-    public bool IsEmpty => Size == 0;
-
     /// <summary>Adds the document; in an application's set the document then belongs to that application.</summary>
     public bool Insert(Document document)
     {
@@ -33,11 +31,6 @@ public class DocumentSet : IEnumerable
         }
         if (_owner != null) document.Application = _owner;
         return true;
-    }
-
-    public bool Contains(Document document)
-    {
-        lock (_documents) return _documents.Contains(document);
     }
 
     internal void Remove(Document document)

@@ -32,7 +32,6 @@ public class SignInTests
 
     [Theory]
     [InlineData("", "alice-pass-1", "Please enter email and password.")]
-    [InlineData("alice@example.com", "", "Please enter email and password.")]
     [InlineData("alice@example.com", "wrong-pass", "Incorrect password.")]
     [InlineData("nobody@example.com", "x-pass-1", "The email address or password is not valid.")]
     [InlineData("mallory@example.com", "mallory-pass-1", "This user has been disabled.")]

@@ -82,7 +82,16 @@ public class WorkspaceManagerTests
     public async Task AcceptPendingInvitesAsync_SwallowsFailures()
     {
         using var dir = new TempCurrentDirectory();
+        var member = await CloudStandIn.UseNewAccountAsync();
+        var owner = await CloudStandIn.UseNewAccountAsync();
+        string id = await WorkspaceManager.CreateWorkspaceAsync("Shared " + Guid.NewGuid().ToString("N"));
+        await WorkspaceManager.InviteMemberAsync(id, member.Email, "editor");
+
+        // Signed out, the listing is refused; the failure is swallowed and the invite stays pending.
         CloudStandIn.Use(null);
-        await WorkspaceManager.AcceptPendingInvitesAsync("bob@example.com");
+        await WorkspaceManager.AcceptPendingInvitesAsync(member.Email);
+
+        CloudStandIn.Use(owner);
+        Assert.Equal(new[] { owner.Uid }, (await WorkspaceManager.LoadWorkspaceMembersAsync(id)).Select(m => m.Uid));
     }
 }

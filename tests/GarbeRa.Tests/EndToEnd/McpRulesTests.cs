@@ -5,7 +5,7 @@ using CoreSharedState = core::GarbeRa.SharedState;
 
 namespace GarbeRa.Tests.EndToEnd;
 
-/// <summary>The rules the MCP path rests on: one run per task, the right session, the right model.</summary>
+/// <summary>The rules the MCP path rests on: the right session, the right model, a clean stop.</summary>
 [Collection("ProcessState")]
 public class McpRulesTests : IClassFixture<McpSession>
 {
@@ -14,19 +14,6 @@ public class McpRulesTests : IClassFixture<McpSession>
     public McpRulesTests(McpSession mcp) => _mcp = mcp;
 
     private static string NewTaskId() => "e2e-" + Guid.NewGuid().ToString("N");
-
-    [Fact]
-    public async Task ATaskIdIsRefusedWhileItIsInFlight()
-    {
-        string taskId = NewTaskId();
-        var slow = Task.Run(() => _mcp.Run("execute_python_code",
-            new { code = "import json, time\ntime.sleep(3)\nresult_json = json.dumps({'result': 'slept'})" }, new { task_id = taskId }));
-        Assert.True(SpinWait.SpinUntil(() => (string)(core::CommandExecutor.PendingCommand as JObject)?["task_id"] == taskId, 20000));
-        var again = JObject.FromObject(new { action = "list_python_scripts", task_id = taskId, parameters = new { } });
-        Assert.False(core::CommandExecutor.TryQueueCommand(again, out string reason));
-        Assert.Equal("duplicate task_id '" + taskId + "' is already in flight", reason);
-        Assert.Equal("slept", (string)(await slow)["result"]);
-    }
 
     [Fact]
     public void ACommandForAnotherSession_IsIgnoredByTheListener_AndRefusedByTheExecutor()

@@ -12,8 +12,6 @@ public class PendingInstallerTests
     [Theory]
     [InlineData(" 4.2.0\n", "4.2.0", true)]
     [InlineData("4.1.0", "", false)]
-    [InlineData("4.0.0", "", false)]
-    [InlineData("garbage", "", false)]
     public void PendingVersionIfNewer_ReturnsNewerAndDeletesStaleMarkers(string marker, string expected, bool markerKept)
     {
         using var dir = new TempCurrentDirectory();

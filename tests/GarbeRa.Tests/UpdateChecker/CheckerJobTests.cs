@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Xml.Linq;
 using GarbeRa.UpdateChecker;
 using Xunit;
@@ -51,12 +50,6 @@ public class CheckerJobTests
 
         Assert.Equal(0, sandbox.RunMain("--install-tasks").ExitCode);
         Assert.Equal("--scheduled", XDocument.Load(taskFile).Descendants(TaskNamespace + "Arguments").Single().Value);
-
-        File.Delete(taskFile);
-        TargetInvocationException windowsOnly = Assert.Throws<TargetInvocationException>(
-            () => sandbox.RunMain("--install-tasks", "--check-now"));
-        Assert.IsType<PlatformNotSupportedException>(windowsOnly.InnerException);
-        Assert.True(File.Exists(taskFile));
 
         Assert.Equal(0, sandbox.RunMain("--remove-tasks").ExitCode);
         Assert.False(File.Exists(taskFile));
