@@ -185,15 +185,7 @@ public class SelectWorkspaceHandler : ICommandHandler
                 // The selection message goes before the workspace list so the pane knows the
                 // active id when it redraws the list with isActive flags.
                 pane.PostMessage("mcpWorkspaceSelected", new { workspaceId = requestedId });
-                pane.PostMessage("workspaces", workspaces.Select(w => new
-                {
-                    id = w.WorkspaceId,
-                    name = w.Name,
-                    type = w.Type,
-                    role = w.CurrentUserRole,
-                    memberCount = w.MemberCount,
-                    isActive = w.WorkspaceId == requestedId
-                }).ToList());
+                pane.PostMessage("workspaces", WebViewBridge.WorkspaceList(workspaces, requestedId));
                 WebViewScriptManagerPane.RefreshIfOpen();
             }
             ScriptManagerPane.RefreshIfOpen();

@@ -1095,56 +1095,8 @@ namespace GarbeRa
             {
                 DebugLogger.Info("[Logout] Starting logout...");
 
-                // 1. Stop keyboard listener (hotkeys)
-                if (KeyboardListener.IsRunning)
-                    KeyboardListener.Stop();
-
-                // 2. Stop notification listener
                 WorkspaceNotificationListener.OnNotification -= OnWorkspaceNotification;
-                WorkspaceNotificationListener.Stop();
-
-                // 3. Clear AuthenticationManager state in Loader assembly via reflection
-                try
-                {
-                    // Use cross-assembly call via SharedState
-                    var loaderAssembly = SharedState.LoaderAssembly;
-                    if (loaderAssembly != null)
-                    {
-                        // Reached by reflection from the loader assembly. A missing type or method
-                        // is skipped silently, and a throw is only logged, so logout continues.
-                        var authType = loaderAssembly.GetType("GarbeRa.AuthenticationManager");
-                        var logoutMethod = authType?.GetMethod("Logout",
-                            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
-                        logoutMethod?.Invoke(null, null);
-                        DebugLogger.Info("[Logout] AuthenticationManager.Logout() called via reflection");
-                    }
-                }
-                catch (Exception refEx)
-                {
-                    DebugLogger.Info($"[Logout] Reflection call failed: {refEx.Message}");
-                }
-
-                // 4. Clear SharedState
-                SharedState.CurrentUserEmail = null;
-                SharedState.CurrentUserUid = null;
-                SharedState.AuthToken = null;
-                SharedState.IsAuthenticated = false;
-
-                // 5. Delete saved credentials file
-                try
-                {
-                    string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                    string credFile = Path.Combine(appData, "GarbeRa", "login.dat");
-                    // The file is deleted only if present. A failed deletion is logged and does
-                    // not stop the switch to the logged-out UI.
-                    if (File.Exists(credFile))
-                        File.Delete(credFile);
-                    DebugLogger.Info("[Logout] Saved credentials deleted");
-                }
-                catch (Exception credEx)
-                {
-                    DebugLogger.Info($"[Logout] Could not delete login.dat: {credEx.Message}");
-                }
+                ClearSession();
 
                 // 6. Replace UI with logged-out state
                 ShowLoggedOutState();
@@ -1154,6 +1106,64 @@ namespace GarbeRa
             catch (Exception ex)
             {
                 DebugLogger.Error($"[Logout] Error: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Steps 1-5 of logout, shared with the WebView page's logout: hotkeys and invite polling
+        /// stop, the Loader's session and Core's SharedState are cleared, saved credentials are
+        /// deleted.
+        /// </summary>
+        internal static void ClearSession()
+        {
+            // 1. Stop keyboard listener (hotkeys)
+            if (KeyboardListener.IsRunning)
+                KeyboardListener.Stop();
+
+            // 2. Stop notification listener
+            WorkspaceNotificationListener.Stop();
+
+            // 3. Clear AuthenticationManager state in Loader assembly via reflection
+            try
+            {
+                // Use cross-assembly call via SharedState
+                var loaderAssembly = SharedState.LoaderAssembly;
+                if (loaderAssembly != null)
+                {
+                    // Reached by reflection from the loader assembly. A missing type or method
+                    // is skipped silently, and a throw is only logged, so logout continues.
+                    var authType = loaderAssembly.GetType("GarbeRa.AuthenticationManager");
+                    var logoutMethod = authType?.GetMethod("Logout",
+                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+                    logoutMethod?.Invoke(null, null);
+                    DebugLogger.Info("[Logout] AuthenticationManager.Logout() called via reflection");
+                }
+            }
+            catch (Exception refEx)
+            {
+                DebugLogger.Info($"[Logout] Reflection call failed: {refEx.Message}");
+            }
+
+            // 4. Clear SharedState
+            SharedState.CurrentUserEmail = null;
+            SharedState.CurrentUserUid = null;
+            SharedState.AuthToken = null;
+            SharedState.IsAuthenticated = false;
+
+            // 5. Delete saved credentials file
+            try
+            {
+                string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                string credFile = Path.Combine(appData, "GarbeRa", "login.dat");
+                // The file is deleted only if present. A failed deletion is logged and does
+                // not stop the switch to the logged-out UI.
+                if (File.Exists(credFile))
+                    File.Delete(credFile);
+                DebugLogger.Info("[Logout] Saved credentials deleted");
+            }
+            catch (Exception credEx)
+            {
+                DebugLogger.Info($"[Logout] Could not delete login.dat: {credEx.Message}");
             }
         }
 

@@ -492,14 +492,19 @@ namespace GarbeRa
         // ======================================================
 
         /// <summary>
-        /// Posts the cached workspace list in the shape select_workspace posts it.
+        /// Posts the cached workspace list, with the active one flagged.
         /// </summary>
         public void SendWorkspacesToWeb()
         {
-            var activeId = WorkspaceManager.ActiveWorkspaceId;
-            var workspaces = WorkspaceManager.CachedWorkspaces ?? new List<Models.WorkspaceInfo>();
+            PostToPage("workspaces", WorkspaceList(WorkspaceManager.CachedWorkspaces ?? new List<Models.WorkspaceInfo>(), WorkspaceManager.ActiveWorkspaceId));
+        }
 
-            PostToPage("workspaces", workspaces.Select(w => new
+        /// <summary>
+        /// The body of a "workspaces" message, as this bridge and select_workspace post it.
+        /// </summary>
+        internal static object WorkspaceList(IEnumerable<Models.WorkspaceInfo> workspaces, string activeId)
+        {
+            return workspaces.Select(w => new
             {
                 id = w.WorkspaceId,
                 name = w.Name,
@@ -507,7 +512,7 @@ namespace GarbeRa
                 role = w.CurrentUserRole,
                 memberCount = w.MemberCount,
                 isActive = w.WorkspaceId == activeId
-            }).ToList());
+            }).ToList();
         }
 
         /// <summary>
@@ -769,46 +774,13 @@ namespace GarbeRa
         }
 
         /// <summary>
-        /// Signs out as the dockable pane does: hotkeys and invite polling stop, the Loader's
-        /// session and Core's SharedState are cleared, saved credentials are deleted.
+        /// Signs out through the dockable pane's ClearSession, then shows the page the signed-out
+        /// state.
         /// </summary>
         public void HandleLogout()
         {
             DebugLogger.Info("[WebViewBridge] Logout...");
-
-            if (KeyboardListener.IsRunning)
-                KeyboardListener.Stop();
-
-            WorkspaceNotificationListener.Stop();
-
-            try
-            {
-                var authType = SharedState.LoaderAssembly?.GetType("GarbeRa.AuthenticationManager");
-                authType?.GetMethod("Logout", BindingFlags.Public | BindingFlags.Static)?.Invoke(null, null);
-                DebugLogger.Info("[WebViewBridge] AuthenticationManager.Logout() called via reflection");
-            }
-            catch (Exception ex)
-            {
-                DebugLogger.Info($"[WebViewBridge] Reflection call failed: {ex.Message}");
-            }
-
-            SharedState.CurrentUserEmail = null;
-            SharedState.CurrentUserUid = null;
-            SharedState.AuthToken = null;
-            SharedState.IsAuthenticated = false;
-
-            try
-            {
-                string credFile = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarbeRa", "login.dat");
-                if (File.Exists(credFile))
-                    File.Delete(credFile);
-            }
-            catch (Exception ex)
-            {
-                DebugLogger.Info($"[WebViewBridge] Could not delete login.dat: {ex.Message}");
-            }
-
+            ScriptManagerPane.ClearSession();
             PostUserInfo();
             PostToPage("hotkeysState", new { enabled = KeyboardListener.IsRunning });
             DebugLogger.Info("[WebViewBridge] Logout completed");
