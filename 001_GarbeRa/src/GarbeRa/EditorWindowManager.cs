@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using GarbeRa.Services;
 
 namespace GarbeRa
 {
@@ -21,16 +22,20 @@ namespace GarbeRa
         }
 
         /// <summary>
-        /// Opens a script by its key under the scripts folder ("Human/Name" → Human\Name.py).
+        /// Opens a script by its key ("Human/Name"): the active workspace's script of that name,
+        /// which saves back to the workspace, else Human\Name.py under the scripts folder.
         /// </summary>
         public string OpenWindowFromFile(string scriptKey)
         {
+            string name = scriptKey.Substring(scriptKey.LastIndexOf('/') + 1);
+            string cached = WebViewBridge.OpenCachedScript(WorkspaceManager.ActiveWorkspaceId, null, name);
+            if (cached != null) return cached;
+
             string filePath = Path.Combine(CommandExecutor.AssemblyPaths.PythonScripts, scriptKey.Replace("/", "\\") + ".py");
             if (!File.Exists(filePath))
                 throw new FileNotFoundException($"Script '{scriptKey}' not found.", filePath);
 
-            string title = scriptKey.Substring(scriptKey.LastIndexOf('/') + 1);
-            return OpenWindow(File.ReadAllText(filePath, System.Text.Encoding.UTF8), title);
+            return OpenWindow(File.ReadAllText(filePath, System.Text.Encoding.UTF8), name);
         }
     }
 }

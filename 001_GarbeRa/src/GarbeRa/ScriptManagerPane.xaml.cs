@@ -96,68 +96,25 @@ namespace GarbeRa
             // unreadable, the previous in-memory dictionary is kept rather than cleared.
             LoadHotkeys();
 
-            var pythonScriptsRoot = PluginPaths.PythonScripts;
             var scripts = new List<ScriptItem>();
 
-            if (Directory.Exists(pythonScriptsRoot))
+            // Manifest scripts keep their display names; local-only scripts (not in the manifest,
+            // new or user-created) are named after the file. An unreadable file still gets a row,
+            // with an empty code string and the default description.
+            foreach (var script in WorkspaceSyncService.ListCachedScripts(WorkspaceManager.ActiveWorkspaceId))
             {
-                // A manifest entry is listed only when its file exists under the PythonScripts
-                // root. An unreadable file still gets a row, with an empty code string and the
-                // default description.
-                var manifest = WorkspaceSyncService.GetScriptManifest(WorkspaceManager.ActiveWorkspaceId);
+                string code = "";
+                try { code = File.ReadAllText(script.FilePath); } catch { }
+                var toolMeta = FlowEditor.ToolMetaParser.ExtractToolMeta(code);
 
-                // Load scripts from workspace manifest (original names)
-                var manifestFilenames = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
-                // Manifest entries come first and keep their display names from the manifest.
-                // Entries whose file is missing on disk are skipped rather than listed.
-                foreach (var kvp in manifest)
+                scripts.Add(new ScriptItem
                 {
-                    var filePath = Path.Combine(pythonScriptsRoot, kvp.Value.File);
-                    if (!File.Exists(filePath)) continue;
-
-                    var displayName = kvp.Value.Name;
-
-                    string code = "";
-                    try { code = File.ReadAllText(filePath); } catch { }
-                    var toolMeta = FlowEditor.ToolMetaParser.ExtractToolMeta(code);
-
-                    scripts.Add(new ScriptItem
-                    {
-                        Name = displayName,
-                        FullPath = filePath,
-                        Description = ExtractDescription(code),
-                        HotKey = hotkeys.ContainsKey(displayName) ? hotkeys[displayName] : "",
-                        Tags = FlowEditor.ToolMetaParser.GetTags(toolMeta)
-                    });
-                    // Only the file name is recorded, and it is compared case-insensitively. That
-                    // way the local-only pass below skips every .py file already listed through
-                    // the manifest.
-                    manifestFilenames.Add(Path.GetFileName(filePath));
-                }
-
-                // Load local-only scripts (not in manifest — new or user-created)
-                foreach (var file in Directory.GetFiles(pythonScriptsRoot, "*.py"))
-                {
-                    if (manifestFilenames.Contains(Path.GetFileName(file))) continue;
-
-                    // Local-only scripts are named after the file name without its extension. A
-                    // local file whose name equals a manifest display name therefore shows as a
-                    // second row with the same Name.
-                    var displayName = Path.GetFileNameWithoutExtension(file);
-
-                    string code = "";
-                    try { code = File.ReadAllText(file); } catch { }
-                    var toolMeta = FlowEditor.ToolMetaParser.ExtractToolMeta(code);
-
-                    scripts.Add(new ScriptItem
-                    {
-                        Name = displayName,
-                        FullPath = file,
-                        Description = ExtractDescription(code),
-                        HotKey = hotkeys.ContainsKey(displayName) ? hotkeys[displayName] : "",
-                        Tags = FlowEditor.ToolMetaParser.GetTags(toolMeta)
-                    });
-                }
+                    Name = script.Name,
+                    FullPath = script.FilePath,
+                    Description = ExtractDescription(code),
+                    HotKey = hotkeys.ContainsKey(script.Name) ? hotkeys[script.Name] : "",
+                    Tags = FlowEditor.ToolMetaParser.GetTags(toolMeta)
+                });
             }
 
             // Fallback to assembly resources if no scripts from PythonScripts

@@ -43,15 +43,13 @@ namespace GarbeRa
             var state = new CodeEditorState
             {
                 WindowId = windowId,
-                ShortId = windowId.Length > 8 ? windowId.Substring(0, 8) : windowId,
                 Title = title,
                 Code = code ?? "",
                 SavedCode = code ?? "",
                 ScriptId = scriptId,
                 // A script opened by id belongs to the workspace that is active when it is opened
                 // (open_code_window refuses scripts of any other workspace).
-                WorkspaceId = workspaceId ?? (string.IsNullOrEmpty(scriptId) ? null : WorkspaceManager.ActiveWorkspaceId),
-                ScriptName = scriptName ?? title
+                WorkspaceId = workspaceId ?? (string.IsNullOrEmpty(scriptId) ? null : WorkspaceManager.ActiveWorkspaceId)
             };
 
             lock (EditorsLock)
@@ -70,7 +68,7 @@ namespace GarbeRa
                 code = state.Code,
                 scriptId = state.ScriptId,
                 workspaceId = state.WorkspaceId,
-                scriptName = state.ScriptName
+                scriptName = scriptName ?? title
             });
         }
 
@@ -99,14 +97,7 @@ namespace GarbeRa
             lock (EditorsLock)
             {
                 state = FindEditor(windowId);
-                state.Code = code ?? "";
-                state.SavedCode = state.Code;
-                // A save that reports no id keeps the id the editor already had.
-                if (!string.IsNullOrEmpty(scriptId))
-                {
-                    state.ScriptId = scriptId;
-                    state.WorkspaceId = WorkspaceManager.ActiveWorkspaceId;
-                }
+                state.MarkSaved(code ?? "", scriptId, WorkspaceManager.ActiveWorkspaceId);
             }
 
             PostToPage("editorSaved", new { windowId, scriptId = state.ScriptId, workspaceId = state.WorkspaceId, code = state.Code });
@@ -217,7 +208,6 @@ namespace GarbeRa
                     state = new CodeEditorState
                     {
                         WindowId = windowId,
-                        ShortId = windowId.Length > 8 ? windowId.Substring(0, 8) : windowId,
                         Title = "Untitled Script",
                         Code = code ?? "",
                         SavedCode = code ?? ""
@@ -250,15 +240,7 @@ namespace GarbeRa
                 lock (EditorsLock)
                 {
                     if (Editors.TryGetValue(windowId, out var state))
-                    {
-                        state.Code = (string)payload["code"] ?? state.Code;
-                        state.SavedCode = state.Code;
-                        if (!string.IsNullOrEmpty(scriptId))
-                        {
-                            state.ScriptId = scriptId;
-                            state.WorkspaceId = workspaceId;
-                        }
-                    }
+                        state.MarkSaved((string)payload["code"] ?? state.Code, scriptId, workspaceId);
                 }
             }
 
@@ -340,17 +322,28 @@ namespace GarbeRa
             string scriptId = (string)payload?["scriptId"];
             string name = (string)payload?["name"];
 
-            if (!WorkspaceSyncService.TryResolveCachedScript(
-                    workspaceId, scriptId, name,
-                    out string resolvedId, out string resolvedName, out string filePath))
+            if (OpenCachedScript(workspaceId, scriptId, name) == null)
             {
                 DebugLogger.Warn($"[WebViewBridge] editScript: '{name ?? scriptId}' not found in workspace '{workspaceId}' cache");
                 PostToPage("error", new { message = $"Script '{name ?? scriptId}' was not found." });
-                return;
             }
+        }
 
+        /// <summary>
+        /// Opens a script of a workspace's cache, found by id or name, in a new editor that saves
+        /// back to it. Returns the editor's window id, or null when the cache has no such script.
+        /// </summary>
+        internal static string OpenCachedScript(string workspaceId, string scriptId, string name)
+        {
+            if (!WorkspaceSyncService.TryResolveCachedScript(
+                    workspaceId, scriptId, name,
+                    out string resolvedId, out string resolvedName, out string filePath))
+                return null;
+
+            string windowId = Guid.NewGuid().ToString();
             string code = File.ReadAllText(filePath, System.Text.Encoding.UTF8);
-            OpenEditorInWeb(Guid.NewGuid().ToString(), resolvedName, code, resolvedId, workspaceId, resolvedName);
+            OpenEditorInWeb(windowId, resolvedName, code, resolvedId, workspaceId, resolvedName);
+            return windowId;
         }
 
         /// <summary>
@@ -403,35 +396,16 @@ namespace GarbeRa
         public void SendScriptsToWeb(string workspaceId)
         {
             workspaceId = workspaceId ?? WorkspaceManager.ActiveWorkspaceId;
-            string folder = PluginPaths.GetWorkspaceCacheFolder(workspaceId);
+            // Loose files are keyed the way PythonScriptLoader keys them: "<folder>/<name>".
+            string folderName = Path.GetFileName(PluginPaths.GetWorkspaceCacheFolder(workspaceId));
             var hotkeys = KeyboardListener.LoadBindings();
-            var scripts = new List<object>();
-
-            if (Directory.Exists(folder))
-            {
-                var listedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var entry in WorkspaceSyncService.GetScriptManifest(workspaceId))
-                {
-                    string filePath = Path.Combine(folder, entry.Value.File);
-                    if (!File.Exists(filePath)) continue;
-
-                    scripts.Add(DescribeScript(
-                        entry.Key, entry.Value.Name, workspaceId, filePath,
-                        WorkspaceSyncService.BuildScriptIdAction(workspaceId, entry.Key), hotkeys));
-                    listedFiles.Add(Path.GetFileName(filePath));
-                }
-
-                // Loose files are keyed the way PythonScriptLoader keys them: "<folder>/<name>".
-                foreach (var filePath in Directory.GetFiles(folder, "*.py"))
-                {
-                    if (listedFiles.Contains(Path.GetFileName(filePath))) continue;
-
-                    string name = Path.GetFileNameWithoutExtension(filePath);
-                    scripts.Add(DescribeScript(
-                        null, name, workspaceId, filePath,
-                        Path.GetFileName(folder) + "/" + name, hotkeys));
-                }
-            }
+            var scripts = WorkspaceSyncService.ListCachedScripts(workspaceId)
+                .Select(script => DescribeScript(script.ScriptId, script.Name, workspaceId, script.FilePath,
+                    script.ScriptId != null
+                        ? WorkspaceSyncService.BuildScriptIdAction(workspaceId, script.ScriptId)
+                        : folderName + "/" + script.Name,
+                    hotkeys))
+                .ToList();
 
             PostToPage("scripts", new { workspaceId, scripts });
         }
@@ -525,6 +499,14 @@ namespace GarbeRa
                 return;
 
             DebugLogger.Info($"[WebViewBridge] Switching to workspace: {workspaceId}");
+            SwitchTo(workspaceId);
+        }
+
+        /// <summary>
+        /// Makes the workspace active, lists the workspaces, then downloads its scripts and lists them.
+        /// </summary>
+        private void SwitchTo(string workspaceId)
+        {
             WorkspaceManager.SetActiveWorkspace(workspaceId);
             SendWorkspacesToWeb();
             SyncWorkspaceThenSendScripts(workspaceId);
@@ -544,11 +526,8 @@ namespace GarbeRa
                 try
                 {
                     string workspaceId = await WorkspaceManager.CreateWorkspaceAsync(name.Trim());
-                    WorkspaceManager.SetActiveWorkspace(workspaceId);
                     PostToPage("createWorkspaceResult", new { success = true, workspaceId, error = (string)null });
-                    SendWorkspacesToWeb();
-                    await DownloadWorkspaceAsync(workspaceId);
-                    SendScriptsToWeb(workspaceId);
+                    SwitchTo(workspaceId);
                 }
                 catch (Exception ex)
                 {
@@ -570,10 +549,7 @@ namespace GarbeRa
 
             RunInBackground("workspaceRemoved", async () =>
             {
-                string cacheFolder = PluginPaths.GetWorkspaceCacheFolder(workspaceId);
-                if (Directory.Exists(cacheFolder)) Directory.Delete(cacheFolder, true);
-                if (WorkspaceManager.ActiveWorkspaceId == workspaceId)
-                    WorkspaceManager.SetActiveWorkspace(SharedState.CurrentUserUid);
+                WorkspaceManager.ForgetLocalWorkspace(workspaceId);
 
                 try
                 {

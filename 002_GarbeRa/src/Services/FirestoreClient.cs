@@ -14,10 +14,10 @@ namespace GarbeRa.Services
 {
     /// <summary>
     /// Read-only Firestore REST client, authenticated with the signed-in user's ID token
-    /// (SharedState.AuthToken). Documents come back as plain .NET values: strings, long/double,
-    /// bool, DateTime (UTC) for timestamps, byte[] for bytes, List&lt;object&gt; for arrays,
-    /// Dictionary&lt;string, object&gt; for maps, null for nulls; "__name__" holds the full
-    /// document name (projects/.../documents/{path}).
+    /// (SharedState.AuthToken). Documents come back as plain .NET values: strings, long for
+    /// integers, bool, DateTime (UTC) for timestamps, List&lt;object&gt; for arrays,
+    /// Dictionary&lt;string, object&gt; for maps, null for nulls and types no caller reads;
+    /// "__name__" holds the full document name (projects/.../documents/{path}).
     /// </summary>
     public static class FirestoreClient
     {

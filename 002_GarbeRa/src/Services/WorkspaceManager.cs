@@ -206,14 +206,7 @@ namespace GarbeRa.Services
                 DebugLogger.Info($"[WorkspaceManager] Deletion chunk done; {(int?)chunk["remaining"] ?? 0} scripts remain");
             }
 
-            // Local cache cleanup
-            string cacheFolder = PluginPaths.GetWorkspaceCacheFolder(workspaceId);
-            if (Directory.Exists(cacheFolder)) Directory.Delete(cacheFolder, true);
-            // Reading ActiveWorkspaceId can itself load the persisted value, so this compares
-            // against what the user would see, not only the in-memory field. The fallback is the
-            // user's uid, the same value the getter uses when nothing is persisted.
-            if (ActiveWorkspaceId == workspaceId)
-                SetActiveWorkspace(SharedState.CurrentUserUid);
+            ForgetLocalWorkspace(workspaceId);
 
             // The refresh runs only after the server reports "deleted" and the local folder is
             // gone, so the cached list no longer holds the removed space. A failed refresh is
@@ -222,6 +215,21 @@ namespace GarbeRa.Services
             catch (BackendApiException) { }
 
             DebugLogger.Info($"[WorkspaceManager] Deleted workspace via API: {workspaceId}");
+        }
+
+        /// <summary>
+        /// Local cleanup after a workspace is gone: its cache folder is deleted, and the user's
+        /// personal workspace becomes active if it was the active one.
+        /// </summary>
+        public static void ForgetLocalWorkspace(string workspaceId)
+        {
+            string cacheFolder = PluginPaths.GetWorkspaceCacheFolder(workspaceId);
+            if (Directory.Exists(cacheFolder)) Directory.Delete(cacheFolder, true);
+            // Reading ActiveWorkspaceId can itself load the persisted value, so this compares
+            // against what the user would see, not only the in-memory field. The fallback is the
+            // user's uid, the same value the getter uses when nothing is persisted.
+            if (ActiveWorkspaceId == workspaceId)
+                SetActiveWorkspace(SharedState.CurrentUserUid);
         }
 
         // ── Member role ──────────────────────────────────────────────

@@ -401,6 +401,36 @@ namespace GarbeRa.Services
             return WorkspaceScriptManifestStore.Load(PluginPaths.GetWorkspaceCacheFolder(workspaceId));
         }
 
+        /// <summary>
+        /// The scripts of a workspace's cache folder in list order: manifest entries whose file
+        /// exists, under their manifest names, then the loose .py files no entry names, under
+        /// their file names (ScriptId null). Nothing when the folder is missing.
+        /// </summary>
+        public static IEnumerable<(string ScriptId, string Name, string FilePath)> ListCachedScripts(string workspaceId)
+        {
+            string folder = PluginPaths.GetWorkspaceCacheFolder(workspaceId);
+            if (!Directory.Exists(folder)) yield break;
+
+            // Only the file name is recorded, and it is compared case-insensitively. That way the
+            // loose pass below skips every .py file already listed through the manifest.
+            var listedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var entry in GetScriptManifest(workspaceId))
+            {
+                string filePath = Path.Combine(folder, entry.Value.File);
+                if (!File.Exists(filePath)) continue;
+                listedFiles.Add(Path.GetFileName(filePath));
+                yield return (entry.Key, entry.Value.Name, filePath);
+            }
+
+            // A loose file whose name equals a manifest display name therefore shows as a second
+            // row with the same name.
+            foreach (var filePath in Directory.GetFiles(folder, "*.py"))
+            {
+                if (!listedFiles.Contains(Path.GetFileName(filePath)))
+                    yield return (null, Path.GetFileNameWithoutExtension(filePath), filePath);
+            }
+        }
+
         public static string BuildScriptIdAction(string workspaceId, string scriptId)
         {
             if (string.IsNullOrWhiteSpace(workspaceId))
