@@ -87,5 +87,4 @@ export PATH="$root/stubs/schtasks/bin/Debug/net10.0:$PATH"
 rc=$?
 
 stop_standin
-if [ "${CLOUD_STANDIN_KEEP_LOG:-}" != "" ]; then cp "$state/standin.log" "$CLOUD_STANDIN_KEEP_LOG"; fi
 exit $rc

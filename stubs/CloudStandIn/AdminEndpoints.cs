@@ -31,10 +31,8 @@ public sealed class AdminEndpoints
             {
                 using var buffer = new MemoryStream();
                 await ctx.Request.Body.CopyToAsync(buffer);
-                string? type = ctx.Request.Query["contentType"];
-                bool auth = ctx.Request.Query["auth"] == "true";
-                lock (_state.Gate) _state.PutObject(bucket, name, buffer.ToArray(), string.IsNullOrEmpty(type) ? null : type, auth);
-                await Http.Json(ctx, 200, new JsonObject { ["bucket"] = bucket, ["name"] = name, ["size"] = buffer.Length, ["sha256"] = CloudState.Sha256(buffer.ToArray()), ["url"] = CloudState.ObjectUrl(bucket, name) });
+                lock (_state.Gate) _state.PutObject(bucket, name, buffer.ToArray(), null, false);
+                await Http.Json(ctx, 200, new JsonObject { ["url"] = CloudState.ObjectUrl(bucket, name) });
                 return true;
             }
         }
@@ -61,19 +59,17 @@ public sealed class AdminEndpoints
         }
         if (what == "users" && seg.Length == 3 && method == "PATCH")
         {
-            // /admin/users/{uid or email}: {emailVerified?, disabled?, password?}
+            // /admin/users/{email}: {emailVerified}
             var body = Http.ParseObject(await Http.BodyText(ctx));
             if (body == null) { await Error(ctx, 400, "The body is not a JSON object."); return true; }
             JsonObject? answer = null;
             lock (_state.Gate)
             {
-                var user = _state.Users.TryGetValue(seg[2], out var byUid) ? byUid : _state.UserByEmail(seg[2]);
+                var user = _state.UserByEmail(seg[2]);
                 if (user != null)
                 {
                     if (body["emailVerified"] != null) user.EmailVerified = (bool)body["emailVerified"]!;
-                    if (body["disabled"] != null) user.Disabled = (bool)body["disabled"]!;
-                    if (body["password"] != null) user.Password = (string)body["password"]!;
-                    answer = new JsonObject { ["uid"] = user.Uid, ["email"] = user.Email, ["emailVerified"] = user.EmailVerified, ["disabled"] = user.Disabled };
+                    answer = new JsonObject { ["uid"] = user.Uid, ["email"] = user.Email, ["emailVerified"] = user.EmailVerified };
                 }
             }
             if (answer == null) await Error(ctx, 404, "No such user.");

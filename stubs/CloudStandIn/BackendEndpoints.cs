@@ -5,7 +5,6 @@
 // members, invites, scripts with versions, and deletion in chunks. Bearer ID token auth; failures
 // use the {"error":{"code","message"}} envelope the clients parse; a repeated Idempotency-Key
 // replays the first answer. What it writes is Firestore state, so Firestore reads see it.
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -57,10 +56,10 @@ public sealed class BackendEndpoints
                     ?? throw new ApiError("UNAUTHENTICATED", "The ID token is missing, invalid or expired.");
                 var body = Http.ParseObject(text) ?? throw new ApiError("INVALID_ARGUMENT", "The request body is not a JSON object.");
 
-                string? cacheKey = null;
-                string bodyHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
+                string? cacheKey = null, bodyHash = null;
                 if (!string.IsNullOrEmpty(idemKey) && method != "GET")
                 {
+                    bodyHash = CloudState.Sha256(Encoding.UTF8.GetBytes(text));
                     cacheKey = user.Uid + "|" + method + "|" + raw + "|" + idemKey;
                     if (_s.Idempotency.TryGetValue(cacheKey, out var prior))
                     {
@@ -75,7 +74,7 @@ public sealed class BackendEndpoints
                 answer = Route(method, seg, user, body);
                 status = method == "POST" && answer["$created"] != null ? 201 : 200;
                 answer.AsObject().Remove("$created");
-                if (cacheKey != null) _s.Idempotency[cacheKey] = (bodyHash, status, answer.ToJsonString());
+                if (cacheKey != null) _s.Idempotency[cacheKey] = (bodyHash!, status, answer.ToJsonString());
             }
             catch (ApiError e)
             {
@@ -228,15 +227,7 @@ public sealed class BackendEndpoints
         {
             if (_s.Doc("workspaces/" + user.Uid) == null)
             {
-                _s.SetDoc("workspaces/" + user.Uid, new JsonObject
-                {
-                    ["name"] = "Personal",
-                    ["type"] = "personal",
-                    ["ownerUid"] = user.Uid,
-                    ["members"] = new JsonObject { [user.Uid] = "owner" },
-                    ["status"] = "active",
-                    ["createdAt"] = now.DeepClone()
-                });
+                _s.SetDoc("workspaces/" + user.Uid, NewWorkspace("Personal", "personal", user.Uid));
             }
             account["bootstrapCompleted"] = true;
             account["bootstrappedAt"] = now.DeepClone();
@@ -257,6 +248,16 @@ public sealed class BackendEndpoints
         ["ownerUid"] = (string?)data["ownerUid"],
         ["status"] = (string?)data["status"] ?? "active",
         ["memberCount"] = (data["members"] as JsonObject)?.Count ?? 0
+    };
+
+    private static JsonObject NewWorkspace(string name, string type, string ownerUid) => new()
+    {
+        ["name"] = name,
+        ["type"] = type,
+        ["ownerUid"] = ownerUid,
+        ["members"] = new JsonObject { [ownerUid] = "owner" },
+        ["status"] = "active",
+        ["createdAt"] = FirestoreValues.Timestamp(DateTime.UtcNow)
     };
 
     private JsonObject RequireMember(string id, AuthUser user)
@@ -280,15 +281,7 @@ public sealed class BackendEndpoints
         string name = ((string?)body["name"] ?? "").Trim();
         if (name.Length == 0 || name.Length > 100) throw new ApiError("INVALID_ARGUMENT", "A workspace name of 1 to 100 characters is required.");
         string id = CloudState.NewId("ws-");
-        var data = new JsonObject
-        {
-            ["name"] = name,
-            ["type"] = "team",
-            ["ownerUid"] = user.Uid,
-            ["members"] = new JsonObject { [user.Uid] = "owner" },
-            ["status"] = "active",
-            ["createdAt"] = FirestoreValues.Timestamp(DateTime.UtcNow)
-        };
+        var data = NewWorkspace(name, "team", user.Uid);
         _s.SetDoc("workspaces/" + id, data);
         _s.SyncUserWorkspaces(user.Uid);
         return new JsonObject { ["workspace"] = WorkspaceJson(id, data, user.Uid), ["$created"] = true };

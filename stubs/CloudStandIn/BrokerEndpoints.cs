@@ -27,7 +27,6 @@ public sealed class BrokerEndpoints
     private readonly object _gate = new();
     private readonly Dictionary<string, Session> _sessions = new(StringComparer.Ordinal);
     private readonly Dictionary<string, JsonObject> _responses = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, int> _responseCounts = new(StringComparer.Ordinal);
     private readonly Dictionary<string, TaskCompletionSource<JsonObject>> _waiters = new(StringComparer.Ordinal);
     private long _order;
 
@@ -110,7 +109,7 @@ public sealed class BrokerEndpoints
                 session = new Session { Id = sessionId, RegisteredAt = now };
                 _sessions[sessionId] = session;
             }
-            if (!session.Active) { session.Order = ++_order; session.RegisteredAt = isNew ? now : session.RegisteredAt; }
+            if (!session.Active) session.Order = ++_order;
             session.Active = true;
             session.Metadata = body;
             session.LastSeen = now;
@@ -141,7 +140,6 @@ public sealed class BrokerEndpoints
         bool first;
         lock (_gate)
         {
-            _responseCounts[taskId] = _responseCounts.GetValueOrDefault(taskId) + 1;
             first = !_responses.ContainsKey(taskId);
             if (first)
             {
@@ -180,8 +178,6 @@ public sealed class BrokerEndpoints
             if (!body.ContainsKey("parameters")) envelope["parameters"] = new JsonObject();
             if (!body.ContainsKey("target_session_id")) envelope["target_session_id"] = session.Id;
             session.Queue.Enqueue(envelope);
-            if (!_responses.ContainsKey(taskId) && !_waiters.ContainsKey(taskId))
-                _waiters[taskId] = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
         }
         await AwaitResponse(ctx, taskId, sessionId);
         return;
@@ -220,11 +216,7 @@ public sealed class BrokerEndpoints
             ["task_id"] = taskId,
             ["session_id"] = sessionId ?? (string?)response?["session_id"]
         };
-        if (response != null)
-        {
-            answer["response"] = response.DeepClone();
-            lock (_gate) answer["responses_received"] = _responseCounts.GetValueOrDefault(taskId);
-        }
+        if (response != null) answer["response"] = response.DeepClone();
         await Http.Json(ctx, response != null ? 200 : 202, answer);
     }
 

@@ -29,7 +29,6 @@ public sealed class StoredObject
     public required byte[] Data { get; set; }
     public string ContentType { get; set; } = "application/octet-stream";
     public bool RequiresAuth { get; set; }
-    public DateTime Updated { get; set; } = DateTime.UtcNow;
 }
 
 public sealed class CloudState
@@ -40,7 +39,6 @@ public sealed class CloudState
     /// <summary>One lock guards all cloud state; handlers hold it only for in-memory work.</summary>
     public readonly object Gate = new();
 
-    private readonly string _seedPath;
     public Dictionary<string, AuthUser> Users { get; } = new(StringComparer.Ordinal);
     public SortedDictionary<string, StoredDoc> Docs { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, StoredObject> Objects { get; } = new(StringComparer.Ordinal);
@@ -50,67 +48,52 @@ public sealed class CloudState
     public HashSet<string> DeletedWorkspaces { get; } = new(StringComparer.Ordinal);
     public int DeletionChunkSize { get; private set; } = 2;
 
-    public CloudState(string seedPath)
-    {
-        _seedPath = seedPath;
-        Reset();
-    }
-
     // ── Seed ─────────────────────────────────────────────────────────
 
-    /// <summary>Reloads seed.json: users, documents and objects go back to the seed; issued
-    /// tokens stay valid.</summary>
-    public void Reset()
+    /// <summary>Loads seed.json: users, documents and objects.</summary>
+    public CloudState(string seedPath)
     {
-        var seed = JsonNode.Parse(File.ReadAllText(_seedPath))!.AsObject();
-        lock (Gate)
+        var seed = JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject();
+        DeletionChunkSize = (int?)seed["deletionChunkSize"] ?? 2;
+
+        foreach (var u in seed["users"]?.AsArray() ?? new JsonArray())
         {
-            Users.Clear();
-            Docs.Clear();
-            Objects.Clear();
-            Idempotency.Clear();
-            DeletedWorkspaces.Clear();
-            DeletionChunkSize = (int?)seed["deletionChunkSize"] ?? 2;
-
-            foreach (var u in seed["users"]?.AsArray() ?? new JsonArray())
+            var user = new AuthUser
             {
-                var user = new AuthUser
-                {
-                    Uid = (string)u!["uid"]!,
-                    Email = (string)u["email"]!,
-                    Password = (string)u["password"]!,
-                    EmailVerified = (bool?)u["emailVerified"] ?? true,
-                    Disabled = (bool?)u["disabled"] ?? false
-                };
-                Users[user.Uid] = user;
-            }
-
-            // Plain objects first, then manifests that describe other objects.
-            var derived = new List<(string Bucket, string Name, JsonObject Spec)>();
-            foreach (var (bucket, objects) in seed["storage"]?.AsObject() ?? new JsonObject())
-            {
-                foreach (var (name, specNode) in objects!.AsObject())
-                {
-                    var spec = specNode!.AsObject();
-                    if (spec["$describes"] != null) { derived.Add((bucket, name, spec)); continue; }
-                    PutObject(bucket, name, ObjectBytes(spec), (string?)spec["contentType"], (bool?)spec["auth"] ?? false);
-                }
-            }
-            foreach (var (bucket, name, spec) in derived)
-            {
-                var manifest = (spec["json"]?.DeepClone() as JsonObject) ?? new JsonObject();
-                string target = (string)spec["$describes"]!;
-                var described = GetObject(bucket, target) ?? throw new InvalidOperationException("seed: " + bucket + "/" + name + " describes missing object " + target);
-                manifest["installerUrl"] = ObjectUrl(bucket, target);
-                manifest["sha256"] = Sha256(described.Data);
-                manifest["size"] = described.Data.Length;
-                PutObject(bucket, name, Encoding.UTF8.GetBytes(manifest.ToJsonString()), (string?)spec["contentType"] ?? "application/json", (bool?)spec["auth"] ?? false);
-            }
-
-            foreach (var (path, dataNode) in seed["firestore"]?.AsObject() ?? new JsonObject())
-                PutSeedDoc(path, dataNode!.AsObject());
-            foreach (var uid in Users.Keys) SyncUserWorkspaces(uid);
+                Uid = (string)u!["uid"]!,
+                Email = (string)u["email"]!,
+                Password = (string)u["password"]!,
+                EmailVerified = (bool?)u["emailVerified"] ?? true,
+                Disabled = (bool?)u["disabled"] ?? false
+            };
+            Users[user.Uid] = user;
         }
+
+        // Plain objects first, then manifests that describe other objects.
+        var derived = new List<(string Bucket, string Name, JsonObject Spec)>();
+        foreach (var (bucket, objects) in seed["storage"]?.AsObject() ?? new JsonObject())
+        {
+            foreach (var (name, specNode) in objects!.AsObject())
+            {
+                var spec = specNode!.AsObject();
+                if (spec["$describes"] != null) { derived.Add((bucket, name, spec)); continue; }
+                PutObject(bucket, name, ObjectBytes(spec), (string?)spec["contentType"], (bool?)spec["auth"] ?? false);
+            }
+        }
+        foreach (var (bucket, name, spec) in derived)
+        {
+            var manifest = (spec["json"]?.DeepClone() as JsonObject) ?? new JsonObject();
+            string target = (string)spec["$describes"]!;
+            var described = GetObject(bucket, target) ?? throw new InvalidOperationException("seed: " + bucket + "/" + name + " describes missing object " + target);
+            manifest["installerUrl"] = ObjectUrl(bucket, target);
+            manifest["sha256"] = Sha256(described.Data);
+            manifest["size"] = described.Data.Length;
+            PutObject(bucket, name, Encoding.UTF8.GetBytes(manifest.ToJsonString()), (string?)spec["contentType"] ?? "application/json", (bool?)spec["auth"] ?? false);
+        }
+
+        foreach (var (path, dataNode) in seed["firestore"]?.AsObject() ?? new JsonObject())
+            PutSeedDoc(path, dataNode!.AsObject());
+        foreach (var uid in Users.Keys) SyncUserWorkspaces(uid);
     }
 
     /// <summary>Stores a document written in the seed's plain form: {"$timestamp":"now"} is the
@@ -168,8 +151,7 @@ public sealed class CloudState
         {
             Data = data,
             ContentType = contentType ?? GuessType(name),
-            RequiresAuth = auth,
-            Updated = DateTime.UtcNow
+            RequiresAuth = auth
         };
     }
 
@@ -208,9 +190,7 @@ public sealed class CloudState
     {
         string? header = request.Headers.Authorization;
         if (string.IsNullOrEmpty(header)) return null;
-        foreach (var scheme in new[] { "Bearer ", "Firebase " })
-            if (header.StartsWith(scheme, StringComparison.OrdinalIgnoreCase)) return header[scheme.Length..].Trim();
-        return null;
+        return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header["Bearer ".Length..].Trim() : null;
     }
 
     public AuthUser? UserByEmail(string email) =>
@@ -242,10 +222,10 @@ public sealed class CloudState
     /// <summary>Workspaces the user is a member of: personal first, then by creation time.</summary>
     public List<(string Id, JsonObject Data)> WorkspacesOf(string uid) =>
         ChildIds("workspaces")
-            .Select(id => (Id: id, Data: Doc("workspaces/" + id)!, Created: Docs["workspaces/" + id].Created))
-            .Where(w => RoleOf(w.Data, uid) != null)
-            .OrderBy(w => w.Id == uid ? 0 : 1).ThenBy(w => (string?)w.Data["createdAt"]?["$timestamp"] ?? "").ThenBy(w => w.Created).ThenBy(w => w.Id, StringComparer.Ordinal)
-            .Select(w => (w.Id, w.Data)).ToList();
+            .Select(id => (Id: id, Doc: Docs["workspaces/" + id]))
+            .Where(w => RoleOf(w.Doc.Data, uid) != null)
+            .OrderBy(w => w.Id == uid ? 0 : 1).ThenBy(w => (string?)w.Doc.Data["createdAt"]?["$timestamp"] ?? "").ThenBy(w => w.Doc.Created).ThenBy(w => w.Id, StringComparer.Ordinal)
+            .Select(w => (w.Id, w.Doc.Data)).ToList();
 
     /// <summary>Rewrites user_workspaces/{uid} from the workspaces' member maps.</summary>
     public void SyncUserWorkspaces(string uid)

@@ -17,10 +17,7 @@ public sealed class FirestoreEndpoints
     public FirestoreEndpoints(CloudState state) => _state = state;
 
     private static Task Error(HttpContext ctx, int status, string grpc, string message) =>
-        Http.Json(ctx, status, new JsonObject
-        {
-            ["error"] = new JsonObject { ["code"] = status, ["message"] = message, ["status"] = grpc }
-        });
+        Http.Json(ctx, status, ErrorBody(status, grpc, message));
 
     public async Task Handle(HttpContext ctx)
     {

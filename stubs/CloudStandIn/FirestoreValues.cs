@@ -54,7 +54,4 @@ public static class FirestoreValues
                 }
         }
     }
-
-    /// <summary>Deep copy of a node (nodes can have one parent only).</summary>
-    public static JsonNode? Clone(JsonNode? node) => node?.DeepClone();
 }

@@ -8,8 +8,8 @@
 //    the product's HttpClientFactory pins it;
 //  - a plain-http admin port (broker routes, the assistant's endpoint and test-only controls).
 // Options (or CLOUD_STANDIN_* variables): --seed, --state-dir, --proxy-port (51200),
-// --admin-port (51201), --broker-port (51234), --ready-file. Port 0 picks a free port; the ready
-// file (KEY=value lines) names what was chosen. SIGTERM stops it.
+// --admin-port (51201), --ready-file. Port 0 picks a free port; the ready file (KEY=value lines)
+// names what was chosen. SIGTERM stops it.
 using System.Net;
 using System.Net.Sockets;
 using CloudStandIn;
@@ -35,7 +35,7 @@ string seedPath = Path.GetFullPath(Option("seed", Path.Combine(AppContext.BaseDi
 string stateDir = Path.GetFullPath(Option("state-dir", Path.Combine(Path.GetTempPath(), "cloudstandin-" + Environment.ProcessId)));
 int proxyPort = int.Parse(Option("proxy-port", "51200"));
 int adminPort = int.Parse(Option("admin-port", "51201"));
-int brokerPort = int.Parse(Option("broker-port", "51234"));
+const int brokerPort = 51234; // the product's broker address
 string readyFile = Option("ready-file", Path.Combine(stateDir, "ready.env"));
 if (adminPort == 0) adminPort = FreePort();
 int tlsPort = FreePort();
@@ -112,11 +112,8 @@ var proxy = new ConnectProxy(proxyPort, tlsPort, log);
 proxy.Start(lifetime.ApplicationStopping);
 
 string ready =
-    "CLOUD_STANDIN_PID=" + Environment.ProcessId + "\n" +
     "CLOUD_STANDIN_PROXY_PORT=" + proxy.Port + "\n" +
-    "CLOUD_STANDIN_ADMIN_PORT=" + adminPort + "\n" +
     "CLOUD_STANDIN_URL=http://127.0.0.1:" + adminPort + "\n" +
-    "CLOUD_STANDIN_BROKER_URL=https://127.0.0.1:" + brokerPort + "\n" +
     "CLOUD_STANDIN_CA=" + caPath + "\n" +
     "CLOUD_STANDIN_CA_BUNDLE=" + bundlePath + "\n" +
     "CLOUD_STANDIN_BROKER_CERT=" + pinPath + "\n";

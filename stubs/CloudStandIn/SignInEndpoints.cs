@@ -43,13 +43,14 @@ public sealed class SignInEndpoints
             {
                 if (email.Length == 0 || !email.Contains('@')) { await Error(ctx, 400, "INVALID_EMAIL"); return; }
                 if (password.Length == 0) { await Error(ctx, 400, "MISSING_PASSWORD"); return; }
-                JsonObject answer;
+                string? error = null;
+                JsonObject? answer = null;
                 lock (_state.Gate)
                 {
                     var user = _state.UserByEmail(email);
-                    if (user == null) { answer = null!; }
-                    else if (user.Password != password) { answer = new JsonObject { ["$error"] = "INVALID_PASSWORD" }; }
-                    else if (user.Disabled) { answer = new JsonObject { ["$error"] = "USER_DISABLED" }; }
+                    if (user == null) error = "EMAIL_NOT_FOUND";
+                    else if (user.Password != password) error = "INVALID_PASSWORD";
+                    else if (user.Disabled) error = "USER_DISABLED";
                     else
                     {
                         var (id, refresh) = _state.IssueTokens(user.Uid);
@@ -66,8 +67,7 @@ public sealed class SignInEndpoints
                         };
                     }
                 }
-                if (answer == null) { await Error(ctx, 400, "EMAIL_NOT_FOUND"); return; }
-                if (answer["$error"] is JsonNode err) { await Error(ctx, 400, (string)err!); return; }
+                if (answer == null) { await Error(ctx, 400, error!); return; }
                 await Http.Json(ctx, 200, answer);
                 return;
             }

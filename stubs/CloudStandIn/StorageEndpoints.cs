@@ -17,8 +17,8 @@ public sealed class StorageEndpoints
     public async Task Handle(HttpContext ctx)
     {
         // The object name is one encoded segment ("distribution%2Flatest-version.json").
-        var raw = Http.RawPath(ctx).Split('/', StringSplitOptions.RemoveEmptyEntries);
-        if (raw.Length < 5 || raw[0] != "v0" || raw[1] != "b" || raw[3] != "o")
+        var seg = Http.Segments(Http.RawPath(ctx));
+        if (seg.Length < 5 || seg[0] != "v0" || seg[1] != "b" || seg[3] != "o")
         {
             await Error(ctx, 404, "Not Found.");
             return;
@@ -28,8 +28,8 @@ public sealed class StorageEndpoints
             await Error(ctx, 405, "The stand-in serves Storage downloads only.");
             return;
         }
-        string bucket = Uri.UnescapeDataString(raw[2]);
-        string name = Uri.UnescapeDataString(string.Join('/', raw[4..]));
+        string bucket = seg[2];
+        string name = string.Join('/', seg[4..]);
 
         StoredObject? obj;
         bool authorised;

@@ -4,6 +4,5 @@ namespace Autodesk.Revit.Attributes;
 /// <summary>How a command's transactions are handled; GarbeRa only uses Manual.</summary>
 public enum TransactionMode
 {
-    Manual,
-    ReadOnly
+    Manual
 }

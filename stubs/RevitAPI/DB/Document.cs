@@ -8,10 +8,6 @@ namespace Autodesk.Revit.DB;
 
 public class Document
 {
-    public Document()
-    {
-    }
-
     /// <summary>A document for a model file; Title is the file name without extension.</summary>
     public Document(string pathName)
     {

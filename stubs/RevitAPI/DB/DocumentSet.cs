@@ -10,10 +10,6 @@ public class DocumentSet : IEnumerable
     private readonly List<Document> _documents = new List<Document>();
     private readonly ApplicationServices.Application _owner;
 
-    public DocumentSet()
-    {
-    }
-
     internal DocumentSet(ApplicationServices.Application owner)
     {
         _owner = owner;
@@ -21,7 +17,7 @@ public class DocumentSet : IEnumerable
 
     public int Size { get { lock (_documents) return _documents.Count; } }
 
-    /// <summary>Adds the document; in an application's set the document then belongs to that application.</summary>
+    /// <summary>Adds the document, which then belongs to the set's application.</summary>
     public bool Insert(Document document)
     {
         lock (_documents)
@@ -29,7 +25,7 @@ public class DocumentSet : IEnumerable
             if (document == null || _documents.Contains(document)) return false;
             _documents.Add(document);
         }
-        if (_owner != null) document.Application = _owner;
+        document.Application = _owner;
         return true;
     }
 

@@ -37,9 +37,6 @@ public static class ApiThread
         }
     }
 
-    /// <summary>True when this code runs on the API thread.</summary>
-    public static bool IsCurrentThread => Thread.CurrentThread == _thread;
-
     /// <summary>Waits until nothing is queued or executing; false if the timeout passed first.</summary>
     public static bool WaitForIdle(TimeSpan timeout)
     {

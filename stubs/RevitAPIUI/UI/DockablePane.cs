@@ -6,13 +6,6 @@ public class DockablePane
 {
     private bool _shown;
 
-    internal DockablePane(DockablePaneId id)
-    {
-        Id = id;
-    }
-
-    public DockablePaneId Id { get; }
-
     public bool IsShown() => _shown;
 
     public void Show() => _shown = true;

@@ -13,9 +13,7 @@ public enum Result
 public enum ExternalEventRequest
 {
     Accepted,
-    Pending,
-    Denied,
-    TimedOut
+    Pending
 }
 
 public enum TaskDialogResult

@@ -36,7 +36,7 @@ public class UIApplication
         {
             if (!_panes.TryGetValue(id.Guid, out var pane))
             {
-                pane = new DockablePane(id);
+                pane = new DockablePane();
                 _panes[id.Guid] = pane;
             }
             return pane;

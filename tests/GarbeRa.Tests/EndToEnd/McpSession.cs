@@ -71,7 +71,7 @@ public sealed class McpSession : IDisposable
     }
 
     /// <summary>The assistant's side: queue an action for this session and wait for the task's first
-    /// response (the broker's answer: status, task_id, response, responses_received).</summary>
+    /// response (the broker's answer: status, task_id, response).</summary>
     public JObject Submit(string action, object parameters = null, object envelope = null, int timeout = 60)
     {
         var body = envelope == null ? new JObject() : JObject.FromObject(envelope);
