@@ -65,9 +65,9 @@ public class CommandExecutor : IExternalEventHandler
     }
 
     /// <summary>
-    /// Frees the single pending slot and forgets the task_id. The slot is cleared even when taskId
-    /// does not match the pending command, so every exit path of Execute must call this exactly
-    /// once.
+    /// Frees the single pending slot and forgets the task_id. The slot is cleared only while it
+    /// still holds taskId's command, so a command queued after that task was cancelled stays
+    /// queued. Every exit path of Execute must call this exactly once.
     /// </summary>
     private static void MarkCommandCompleted(string taskId)
     {
@@ -76,9 +76,17 @@ public class CommandExecutor : IExternalEventHandler
             if (!string.IsNullOrEmpty(taskId))
                 InFlightTaskIds.Remove(taskId);
 
-            PendingCommand = null;
+            if (HoldsTask(taskId))
+                PendingCommand = null;
         }
     }
+
+    /// <summary>
+    /// True while the pending slot still holds taskId's command. A task cancelled while it ran no
+    /// longer holds it, and the slot may already hold the next command.
+    /// </summary>
+    private static bool HoldsTask(string taskId) =>
+        ((string)((dynamic)PendingCommand)?.task_id ?? "<null>") == taskId;
 
     /// <summary>
     /// Drops the queued command only when it belongs to taskId. A cancel for any other task leaves
@@ -153,6 +161,7 @@ public class CommandExecutor : IExternalEventHandler
         string resultMessage = null;
         Dictionary<string, object> responseData = null;
         bool suppressStandardResponse = false;
+        string taskId = null;
 
         try
         {
@@ -173,7 +182,7 @@ public class CommandExecutor : IExternalEventHandler
             // These casts throw when the pending object lacks an action or parameters. The outer
             // catch then reports the failure and still clears the slot.
             string action = (string)((dynamic)PendingCommand).action;
-            string taskId = (string)((dynamic)PendingCommand)?.task_id ?? "<null>";
+            taskId = (string)((dynamic)PendingCommand)?.task_id ?? "<null>";
             dynamic parameters = ((dynamic)PendingCommand).parameters;
 
             JObject commandEnvelope = JObject.FromObject(PendingCommand);
@@ -412,8 +421,9 @@ public class CommandExecutor : IExternalEventHandler
             }
 
             // === Build and send response ===
-            // Skipped for WebView-originated commands and commands without a target session.
-            if (!suppressStandardResponse)
+            // Skipped for WebView-originated commands, commands without a target session and
+            // commands cancelled while they ran (SendResponse reads the task id from the slot).
+            if (!suppressStandardResponse && HoldsTask(taskId))
                 SendResponse(resultMessage, responseData);
 
             // Cleared before the WebView is told the script finished, so a command queued in
@@ -425,10 +435,11 @@ public class CommandExecutor : IExternalEventHandler
         }
         catch (Exception exGlobal)
         {
-            // PendingCommand is read again here because the local action and taskId are out of
-            // scope in this catch. If the slot was already cleared, these fall back to "<null>".
+            // PendingCommand is read again here because the local action is out of scope in this
+            // catch; the task id is this run's, or the slot's when the failure came before it was
+            // read. If the slot was already cleared, these fall back to "<null>".
             string actionCtx = (string)((dynamic)PendingCommand)?.action ?? "<null>";
-            string exTaskId  = (string)((dynamic)PendingCommand)?.task_id ?? "<null>";
+            string exTaskId  = taskId ?? (string)((dynamic)PendingCommand)?.task_id ?? "<null>";
             GarbeRa.DebugLogger.Error("[MCP][CommandExecutor] Execute() GLOBAL FAILED → action='" + actionCtx + "', task_id='" + exTaskId + "', " + exGlobal.GetType().Name + ": " + exGlobal.Message);
             GarbeRa.DebugLogger.Error("[MCP][CommandExecutor] StackTrace: " + exGlobal.StackTrace);
 
@@ -450,7 +461,7 @@ public class CommandExecutor : IExternalEventHandler
                             "Execution failed: " + exGlobal.Message);
                     }
                 }
-                else
+                else if (HoldsTask(exTaskId))
                 {
 
                 // This is still a POST, so it runs on Revit's thread and can itself throw; that

@@ -383,7 +383,7 @@ public static class CoreInitializer
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
                     
-                    var killProcess = Process.Start(killInfo);
+                    using var killProcess = Process.Start(killInfo);
                     killProcess.WaitForExit(3000); // Wait up to 3 seconds
                     
                     _serverProcess.WaitForExit(2000);
@@ -396,6 +396,7 @@ public static class CoreInitializer
                     TaskDialog.Show("Server Error", "Error stopping server:\n\n" + ex.Message);
                 }
                 
+                _serverProcess.Dispose();
                 _serverProcess = null;
             }
             else

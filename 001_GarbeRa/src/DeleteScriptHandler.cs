@@ -42,7 +42,7 @@ public class DeleteScriptHandler : ICommandHandler
             }
 
             // Editors can only delete scripts they created (or files without Firestore metadata)
-            string scriptBaseName = scriptName.Contains("/") ? scriptName.Substring(scriptName.LastIndexOf("/") + 1) : scriptName;
+            string scriptBaseName = scriptName.Substring(scriptName.LastIndexOfAny(new[] { '/', '\\' }) + 1);
 
             // Roles other than guest and editor skip the creator check and may delete any script.
             if (role == "editor")
@@ -78,7 +78,7 @@ public class DeleteScriptHandler : ICommandHandler
                 });
             }
 
-            // Only the part after the last '/' is used, so the file is always looked up directly
+            // Only the part after the last '/' or '\' is used, so the file is always looked up directly
             // in the scripts folder with a .py extension.
             string scriptPath = Path.Combine(PluginPaths.PythonScripts, scriptBaseName + ".py");
 

@@ -31,7 +31,7 @@ public static class EditorSettings
             if (File.Exists(SettingsPath))
             {
                 string json = File.ReadAllText(SettingsPath);
-                _data = JsonConvert.DeserializeObject<SettingsData>(json);
+                _data = JsonConvert.DeserializeObject<SettingsData>(json) ?? new SettingsData();
             }
             else
             {

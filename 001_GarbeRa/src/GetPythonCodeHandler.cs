@@ -71,8 +71,10 @@ public class GetPythonCodeHandler : ICommandHandler
             var scriptsFolder = CommandExecutor.AssemblyPaths.PythonScripts;
             var filePath = Path.Combine(scriptsFolder, normalized2 + ".py");
 
-            // Rejects names such as "../x" that resolve outside the scripts folder.
-            if (IsInsideFolder(scriptsFolder, filePath) && File.Exists(filePath))
+            // Rejects names such as "../x" that resolve outside the scripts folder, or outside the
+            // folder of the workspace prefix that was checked above.
+            string checkedFolder = slashIdx > 0 ? Path.Combine(scriptsFolder, normalized.Substring(0, slashIdx)) : scriptsFolder;
+            if (IsInsideFolder(checkedFolder, filePath) && File.Exists(filePath))
             {
                 var fileCode = File.ReadAllText(filePath);
                 var numbered = NumberLines(fileCode);

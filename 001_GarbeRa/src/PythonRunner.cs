@@ -152,7 +152,7 @@ except Exception as e:
                             var obj = JObject.Parse(raw);
                             message = obj["result"]?.ToString() ?? "Python execution failed.";
                             var dataToken = obj["data"];
-                            if (dataToken != null)
+                            if (dataToken != null && dataToken.Type != JTokenType.Null)
                             {
                                 // The script's data dictionary replaces returnData entirely. The
                                 // "success" key written below overwrites any "success" the script
@@ -182,7 +182,7 @@ except Exception as e:
                             var obj = JObject.Parse(raw);
                             message = obj["result"]?.ToString() ?? "Execution completed.";
                             var dataToken = obj["data"];
-                            if (dataToken != null)
+                            if (dataToken != null && dataToken.Type != JTokenType.Null)
                             {
                                 returnData = dataToken.ToObject<Dictionary<string, object>>();
                             }

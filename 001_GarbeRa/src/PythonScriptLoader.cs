@@ -117,7 +117,7 @@ public static class PythonScriptLoader
                     string source = File.ReadAllText(scriptPath, Encoding.UTF8);
 
                     // full relative path without extension (folders allowed)
-                    string relativePath = scriptPath.Substring(scriptsFolderPath.Length + 1);
+                    string relativePath = scriptPath.Substring(scriptsFolderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1);
                     string nameWithoutExt = Path.GetFileNameWithoutExtension(relativePath);
 
                     // Preserve folder grouping (e.g. Human/name)

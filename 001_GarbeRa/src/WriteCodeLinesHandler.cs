@@ -43,8 +43,8 @@ public class WriteCodeLinesHandler : ICommandHandler
                 int lineNum = Convert.ToInt32(lineEntry.line_number);
                 string newCode = lineEntry.code?.ToString() ?? "";
 
-                // Extend list if needed
-                while (lines.Count < lineNum)
+                // Extend list if needed, so that line lineNum - 1 exists and the insert lands there
+                while (lines.Count < lineNum - 1)
                     lines.Add("");
 
                 // Insert at the target line (1-based)

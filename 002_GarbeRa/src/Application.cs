@@ -248,11 +248,13 @@ public class Application : IExternalApplication
                 else
                 {
                     DebugLogger.Error("[Application.LoadCore] ❌ Initialize method NOT FOUND!");
+                    return;
                 }
             }
             else
             {
                 DebugLogger.Error("[Application.LoadCore] ❌ CoreInitializer type NOT FOUND!");
+                return;
             }
 
             // Switch toggle button to the -on icon

@@ -719,6 +719,10 @@ namespace GarbeRa
             _encryptedToken = null;
             _encryptedRefreshToken = null;
             _userUid = null;
+            SharedState.IsAuthenticated = false;
+            SharedState.AuthToken = null;
+            SharedState.CurrentUserUid = null;
+            SharedState.CurrentUserEmail = null;
             PersistentAuthSessionStore.Delete();
         }
 

@@ -73,7 +73,7 @@ namespace GarbeRa
                     windowId,
                     execResult.Item1,
                     editorResult,
-                    true
+                    editorResult.ContainsKey("success") && Equals(editorResult["success"], true)
                 );
 
                 var result = new CommandResult();

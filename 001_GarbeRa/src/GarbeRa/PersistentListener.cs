@@ -101,7 +101,7 @@ namespace GarbeRa
             // StartTime is converted to UTC with the "o" round-trip format, which gives the server
             // an unambiguous timestamp. Together with process_id, it tells apart sessions from
             // different Revit processes.
-            var process = System.Diagnostics.Process.GetCurrentProcess();
+            using var process = System.Diagnostics.Process.GetCurrentProcess();
             return new Dictionary<string, object>
             {
                 ["session_id"] = PluginPaths.McpSessionId,
@@ -292,7 +292,9 @@ namespace GarbeRa
                             }
                         }
                     }
-                    catch (TaskCanceledException)
+                    // A request timeout is also a TaskCanceledException; only Stop() ends the loop,
+                    // a timeout is handled as a poll error below.
+                    catch (TaskCanceledException) when (token.IsCancellationRequested)
                     {
                         DebugLogger.Info("[MCP][PersistentListener] Polling task cancelled");
                         break;

@@ -13,11 +13,11 @@ namespace GarbeRa
         public CommandResult Handle(CommandContext ctx)
         {
             string windowId = ctx.Parameters?.window_id?.ToString();
-            int? startLine = ctx.Parameters?.start_line != null ? (int?)Convert.ToInt32(ctx.Parameters.start_line) : null;
-            int? endLine = ctx.Parameters?.end_line != null ? (int?)Convert.ToInt32(ctx.Parameters.end_line) : null;
 
             try
             {
+                int? startLine = ctx.Parameters?.start_line != null ? (int?)Convert.ToInt32(ctx.Parameters.start_line) : null;
+                int? endLine = ctx.Parameters?.end_line != null ? (int?)Convert.ToInt32(ctx.Parameters.end_line) : null;
                 // Get current editor state
                 var editorState = WebViewBridge.GetEditorState(windowId);
                 // Windows line endings are normalised first so that no line keeps a trailing

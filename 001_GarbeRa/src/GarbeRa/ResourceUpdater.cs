@@ -234,8 +234,9 @@ namespace GarbeRa
                     {
                         case DOC_PYTHON_SCRIPTS:
                             // Scripts are written before the version files. This way a newer
-                            // version number is recorded only after the install step has run.
-                            await InstallFileMapAsync(fields, PythonPath, "Python Scripts");
+                            // version number is recorded only after the install step succeeded,
+                            // and a failed install is retried on the next run.
+                            if (!await InstallFileMapAsync(fields, PythonPath, "Python Scripts")) break;
                             string version = fields["version"]?["stringValue"]?.ToString();
                             if (!string.IsNullOrEmpty(version)) UpdateVersionFile(version);
                             break;
@@ -334,7 +335,7 @@ namespace GarbeRa
                 DebugLogger.Info($"[ResourceUpdater] Updated file: {Path.GetFileName(targetPath)}");
                 return Task.FromResult(true);
             }
-            catch { return Task.FromResult(false); }
+            catch (Exception ex) { DebugLogger.Error($"[ResourceUpdater] Error installing {Path.GetFileName(targetPath)}: {ex.Message}"); return Task.FromResult(false); }
         }
 
         private void UpdateVersionFile(string version)

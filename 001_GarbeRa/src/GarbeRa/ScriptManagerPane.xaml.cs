@@ -909,6 +909,8 @@ namespace GarbeRa
             else if (e.Key == Key.Escape)
             {
                 var textBox = sender as TextBox;
+                // Back to the saved key first, so the LostFocus that hiding raises saves no change.
+                textBox.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();
                 HideHotkeyEdit(textBox);
             }
         }

@@ -517,6 +517,12 @@ namespace GarbeRa
 
                 DebugLogger.Info(
                     $"[WebViewPane] NavigationStarting | Uri={args.Uri}");
+
+                // The bridge is reachable only from the web app's own page.
+                if (IsWebAppPage(args.Uri))
+                    webView.CoreWebView2.AddHostObjectToScript("garbera", _bridge);
+                else
+                    webView.CoreWebView2.RemoveHostObjectFromScript("garbera");
             };
 
             webView.CoreWebView2.NavigationCompleted += (s, args) =>
@@ -968,12 +974,30 @@ namespace GarbeRa
                    normalized == "code" ||
                    normalized == "password";
         }
+        /// <summary>
+        /// True when uri has the scheme, host and port of the web app this pane navigated to.
+        /// </summary>
+        private bool IsWebAppPage(string uri)
+        {
+            return _lastNavigatedUrl != null &&
+                   Uri.TryCreate(uri, UriKind.Absolute, out var page) &&
+                   Uri.TryCreate(_lastNavigatedUrl, UriKind.Absolute, out var app) &&
+                   string.Equals(page.GetLeftPart(UriPartial.Authority), app.GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase);
+        }
+
         private void OnWebMessageReceived(
             object sender,
             CoreWebView2WebMessageReceivedEventArgs e)
         {
             try
             {
+                // Messages from any other page (after a navigation away) are not acted on.
+                if (!IsWebAppPage(e.Source))
+                {
+                    DebugLogger.Warn("[WebViewPane] Ignoring message from another page: " + e.Source);
+                    return;
+                }
+
                 DebugLogger.Info(
                     "[WebViewPane] Raw WebMessageAsJson: " + RedactSensitiveWebMessage(e.WebMessageAsJson));
 

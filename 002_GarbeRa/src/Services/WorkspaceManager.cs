@@ -330,7 +330,9 @@ namespace GarbeRa.Services
             {
                 if (!File.Exists(StateFilePath)) return null;
                 string json = File.ReadAllText(StateFilePath);
-                JObject obj = JObject.Parse(json);
+                // Values are read as the text stored, so a round-trip time keeps its "Z" and
+                // fractional seconds.
+                JObject obj = JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
                 // A missing file, unreadable file or malformed JSON all read as null, the same as
                 // an absent key.
                 return obj[key]?.ToString();

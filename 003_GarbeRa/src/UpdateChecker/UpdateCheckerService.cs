@@ -118,7 +118,7 @@ internal sealed class UpdateCheckerService
                     : $"GarbeRa {available.Version} está disponible.");
             return Complete(state, new CheckResult(CheckStatus.UpdateAvailable, message, available, downloadedPath));
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
         catch (Exception exception)
         {
             _logger.Error($"Update check failed: {exception.GetType().Name}: {exception.Message}");

@@ -43,7 +43,8 @@ internal static class UserNotification
                          "$notify.BalloonTipIcon=[System.Windows.Forms.ToolTipIcon]::Info;" +
                          clickAction +
                          "$notify.ShowBalloonTip(8000);" +
-                         "Start-Sleep -Seconds 9;$notify.Dispose();";
+                         // The balloon's click event is raised only while messages are pumped.
+                         "for($i=0;$i -lt 90;$i++){[System.Windows.Forms.Application]::DoEvents();Start-Sleep -Milliseconds 100};$notify.Dispose();";
             // -EncodedCommand expects Base64 of UTF-16LE text, which Encoding.Unicode produces;
             // this also avoids command-line quoting of the script.
             var encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(script));

@@ -114,7 +114,7 @@ public class SignInTests
         await CloudStandIn.PutDocumentAsync("accounts/" + user.Uid, new { email = user.Email, plan = "free", status = "disabled", bootstrapCompleted = true });
 
         Assert.Null(await AuthenticationManager.RefreshTokenAsync());
-        Assert.False(AuthenticationManager.IsAuthenticated);
+        Assert.False(AuthenticationManager.IsAuthenticated || SharedState.IsAuthenticated);
         Assert.Null(AuthenticationManager.CurrentUserUid);
     }
 
@@ -132,6 +132,8 @@ public class SignInTests
         Assert.Null(AuthenticationManager.GetAuthToken());
         Assert.Null(AuthenticationManager.CurrentUserEmail);
         Assert.Null(AuthenticationManager.CurrentUserUid);
+        // The rest of the add-in reads the session from SharedState.
+        Assert.Equal((false, null, null), (SharedState.IsAuthenticated, SharedState.AuthToken, SharedState.CurrentUserUid));
         // Without its refresh token the session can't be renewed either.
         Assert.Null(await AuthenticationManager.RefreshTokenAsync());
     }

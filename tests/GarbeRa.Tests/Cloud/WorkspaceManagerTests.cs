@@ -12,11 +12,14 @@ public class WorkspaceManagerTests
         using var dir = new TempCurrentDirectory();
         CloudStandIn.Use(await CloudStandIn.SignInAsync("bob@example.com", "bob-pass-1"));
         WorkspaceManager.SetActiveWorkspace("ws-team");
+        var synced = new DateTime(2026, 12, 14, 12, 0, 0, 123, DateTimeKind.Utc);
+        WorkspaceManager.WriteLastSync("ws-team", synced);
 
         var workspaces = await WorkspaceManager.LoadUserWorkspacesAsync("uid-bob");
 
         var team = Assert.Single(workspaces, w => w.WorkspaceId == "ws-team");
         Assert.Equal(("Design Team", "team", "editor"), (team.Name, team.Type, team.CurrentUserRole));
+        Assert.Equal(synced, team.LastSync.ToUniversalTime());
         Assert.Contains(workspaces, w => w.WorkspaceId == "uid-bob" && w.Type == "personal" && w.MemberCount == 1);
         Assert.Same(workspaces, WorkspaceManager.CachedWorkspaces);
         // A persisted active workspace that is still listed is kept.

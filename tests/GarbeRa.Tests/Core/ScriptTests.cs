@@ -26,7 +26,8 @@ public class ScriptTests
         File.WriteAllText(Path.Combine(ws, "Loose.py"), "loose");
         File.WriteAllText("cache/Walls.py", "not in a workspace folder");
 
-        var scripts = core::PythonScriptLoader.LoadRuntimeScripts(Path.GetFullPath("global"), Path.GetFullPath("cache"));
+        // A folder given with a trailing separator gives the same names.
+        var scripts = core::PythonScriptLoader.LoadRuntimeScripts(Path.GetFullPath("global") + Path.DirectorySeparatorChar, Path.GetFullPath("cache"));
 
         Assert.Equal(new Dictionary<string, string>
         {

@@ -44,6 +44,22 @@ public class WebViewBridgeTests
     }
 
     [Fact]
+    public void AnAssistantRunAsksFirst_EvenWithAnEmptySettingsFile()
+    {
+        using var dir = new TempCurrentDirectory();
+        File.WriteAllText(@"C:\GarbeRa\editor_settings.json", ""); // EditorSettings' own literal (a plain file name here)
+        Report(new { windowId = "dddddddd-0001", code = "x = 1" });
+        var stdin = Console.In;
+        Console.SetIn(new StringReader("no\n"));
+        try
+        {
+            var result = new core::GarbeRa.ExecuteCodeWindowHandler().Handle(Ctx(new { window_id = "dddddddd-0001", from_llm = true }));
+            Assert.Equal("Execution cancelled by user.", result.ResultMessage);
+        }
+        finally { Console.SetIn(stdin); }
+    }
+
+    [Fact]
     public void EditorClosedByThePage_IsGoneAndThePreviousOneBecomesActive()
     {
         using var dir = new TempCurrentDirectory();

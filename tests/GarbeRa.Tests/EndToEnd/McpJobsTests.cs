@@ -47,6 +47,7 @@ public class McpJobsTests : IClassFixture<McpSession>
 
     [Theory]
     [InlineData("import json\np = json.loads(params)\nresult_json = json.dumps({'result': 'Ran on ' + doc.Title, 'data': {'n': p['n'] * 2}})", "Ran on Tower", "n", "42")]
+    [InlineData("result_json = '{\"result\": \"No data.\", \"data\": null}'", "No data.", "success", "True")]
     [InlineData("raise ValueError('boom')", "Python execution error: boom", "error", "boom")]
     [InlineData("def broken(:\n    pass", "Python scope execution error: ", "error", "scope_execution_failed")]
     public void ExecutePythonCode_ReportsTheResultTheRaiseOrTheSyntaxError(string code, string result, string key, string value)

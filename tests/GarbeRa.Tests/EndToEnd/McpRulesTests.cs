@@ -32,6 +32,24 @@ public class McpRulesTests : IClassFixture<McpSession>
     }
 
     [Fact]
+    public void ACommandQueuedAfterTheRunningOneWasCancelled_StillRuns()
+    {
+        Autodesk.Revit.UI.ApiThread.WaitForIdle(TimeSpan.FromSeconds(10));
+        string running = NewTaskId(), next = NewTaskId();
+        JObject Command(string taskId, string action, object parameters) =>
+            JObject.FromObject(new { action, task_id = taskId, target_session_id = _mcp.SessionId, parameters });
+        Assert.True(core::CommandExecutor.TryQueueCommand(Command(running, "execute_python_code", new { code = "import time\ntime.sleep(3)" }), out _));
+        Assert.True(core::MCPListenerCommand.TriggerExecution());
+        Thread.Sleep(1000); // the script is running
+
+        core::CommandExecutor.CancelQueuedCommand(running);
+        Assert.True(core::CommandExecutor.TryQueueCommand(Command(next, "list_python_scripts", new { }), out _));
+        Assert.True(core::MCPListenerCommand.TriggerExecution());
+
+        Assert.NotNull(McpSession.Get("/assistant/responses/" + next + "?timeout=30")["response"]?["data"]?["scripts"]);
+    }
+
+    [Fact]
     public void ACommandForAnotherModelIsRefused()
     {
         var r = _mcp.Run("list_python_scripts", envelope: new { target_document_id = _mcp.Doc.GetHashCode() + 1, target_document_title = "Old" });
