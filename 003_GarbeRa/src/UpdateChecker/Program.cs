@@ -1,14 +1,5 @@
-using System.Net.Http.Headers;
-using System.Net.Security;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Xml.Linq;
-using Microsoft.Win32;
 
 namespace GarbeRa.UpdateChecker;
 
