@@ -195,21 +195,20 @@ public class Application : IExternalApplication
             SharedState.CurrentUserEmail = userEmail;
             SharedState.IsAuthenticated = hasUser;
 
-            string coreDir = PluginPaths.CoreDllPath;
-            DebugLogger.Info($"[Application.LoadCore] Core path: {coreDir}");
+            string coreDllPath = PluginPaths.CoreDllPath;
+            DebugLogger.Info($"[Application.LoadCore] Core path: {coreDllPath}");
 
-            if (!File.Exists(coreDir))
+            if (!File.Exists(coreDllPath))
             {
-                string error = $"[Application.LoadCore] ❌ GarbeRa.Core.dll NOT FOUND at: {coreDir}";
-                DebugLogger.Error(error);
-                TaskDialog.Show("Error", $"GarbeRa.Core.dll not found at:\n{coreDir}");
+                DebugLogger.Error($"[Application.LoadCore] ❌ GarbeRa.Core.dll NOT FOUND at: {coreDllPath}");
+                TaskDialog.Show("Error", $"GarbeRa.Core.dll not found at:\n{coreDllPath}");
                 return;
             }
 
             DebugLogger.Info("[Application.LoadCore] GarbeRa.Core.dll file exists");
 
             DebugLogger.Info("[Application.LoadCore] Loading assembly...");
-            _coreAssembly = Assembly.LoadFrom(coreDir);
+            _coreAssembly = Assembly.LoadFrom(coreDllPath);
             DebugLogger.Info($"[Application.LoadCore] Assembly loaded: {_coreAssembly.FullName}");
 
             DebugLogger.Info("[Application.LoadCore] Looking for CoreInitializer type...");

@@ -135,8 +135,8 @@ namespace GarbeRa
         {
             if (credential != null)
             {
-                string staticToken = credential.User.Credential.IdToken;
-                _encryptedToken = Convert.FromBase64String(SecureStorage.Encrypt(staticToken));
+                string idToken = credential.User.Credential.IdToken;
+                _encryptedToken = Convert.FromBase64String(SecureStorage.Encrypt(idToken));
                 _userUid = credential.User.Uid;
 
                 string refreshToken = credential.User.Credential.RefreshToken;
@@ -353,10 +353,10 @@ namespace GarbeRa
             public string LocalId { get; set; }
         }
 
-        private sealed class FirebaseAuthExceptionMapError : Exception
+        private sealed class IdentityToolkitErrorException : Exception
         {
             public string RawBody { get; }
-            public FirebaseAuthExceptionMapError(string rawBody) : base("identitytoolkit error")
+            public IdentityToolkitErrorException(string rawBody) : base("identitytoolkit error")
             {
                 RawBody = rawBody;
             }
@@ -374,7 +374,7 @@ namespace GarbeRa
             {
                 DebugLogger.Warn($"[AuthManager] Emulator {action} HTTP {response.StatusCode}");
 
-                throw new FirebaseAuthExceptionMapError(json);
+                throw new IdentityToolkitErrorException(json);
             }
 
             dynamic result = JsonConvert.DeserializeObject(json);
@@ -432,9 +432,9 @@ namespace GarbeRa
                             returnSecureToken = true
                         });
                     }
-                    catch (FirebaseAuthExceptionMapError firebaseBodyEx)
+                    catch (IdentityToolkitErrorException toolkitError)
                     {
-                        string code = ExtractIdentityToolkitErrorCode(firebaseBodyEx.RawBody);
+                        string code = ExtractIdentityToolkitErrorCode(toolkitError.RawBody);
 
                         return (false, MapIdentityToolkitError(code));
                     }
@@ -499,9 +499,9 @@ namespace GarbeRa
 
                 string msg = (string)body?.error?.message;
 
-                int p = msg != null ? msg.IndexOf('(') : -1;
+                int parenIndex = msg != null ? msg.IndexOf('(') : -1;
 
-                return p > 0 ? msg.Substring(0, p).Trim() : (msg ?? "");
+                return parenIndex > 0 ? msg.Substring(0, parenIndex).Trim() : (msg ?? "");
 
             }
             catch
@@ -698,9 +698,9 @@ namespace GarbeRa
                 MessageBox.Show(notSupportedEx.Message, "Authentication unavailable", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
-            catch (FirebaseAuthExceptionMapError firebaseBodyEx)
+            catch (IdentityToolkitErrorException toolkitError)
             {
-                string code = ExtractIdentityToolkitErrorCode(firebaseBodyEx.RawBody);
+                string code = ExtractIdentityToolkitErrorCode(toolkitError.RawBody);
                 MessageBox.Show(MapIdentityToolkitError(code), "Sign up failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }

@@ -157,10 +157,10 @@ namespace GarbeRa
         /// </summary>
         public static bool SetVersion(string newVersion)
         {
-            bool ok1 = WriteVersionTxt(newVersion);
-            bool ok2 = SetConfigValue("__version__", newVersion);
+            bool txtWritten = WriteVersionTxt(newVersion);
+            bool pyWritten = SetConfigValue("__version__", newVersion);
             // Uses non-short-circuit & so version.py is still written even when version.txt fails.
-            return ok1 & ok2;
+            return txtWritten & pyWritten;
         }
 
         /// <summary>
@@ -186,15 +186,15 @@ namespace GarbeRa
             {
                 // Version from version.txt (primary); version.py is the fallback
                 // and the source for user_type/URLs.
-                string vPath = PluginPaths.VersionPyPath;
-                string vContent = File.Exists(vPath) ? File.ReadAllText(vPath) : "";
+                string versionPyPath = PluginPaths.VersionPyPath;
+                string versionPyContent = File.Exists(versionPyPath) ? File.ReadAllText(versionPyPath) : "";
 
                 // version.txt takes precedence, so writing only version.py does not change the
                 // reported version while version.txt holds a Current line.
-                _cachedVersion = ReadVersionFromVersionTxt() ?? GetConfigValue(vContent, "__version__") ?? "1.0.0";
-                _cachedUserType = GetConfigValue(vContent, "__user_type__") ?? "user";
-                _cachedSignUpUrl = GetConfigValue(vContent, "__signup_url__") ?? "https://portal.backend.example/signup";
-                _cachedForgotPasswordUrl = GetConfigValue(vContent, "__forgot_password_url__") ?? "https://portal.backend.example/forgot-password";
+                _cachedVersion = ReadVersionFromVersionTxt() ?? GetConfigValue(versionPyContent, "__version__") ?? "1.0.0";
+                _cachedUserType = GetConfigValue(versionPyContent, "__user_type__") ?? "user";
+                _cachedSignUpUrl = GetConfigValue(versionPyContent, "__signup_url__") ?? "https://portal.backend.example/signup";
+                _cachedForgotPasswordUrl = GetConfigValue(versionPyContent, "__forgot_password_url__") ?? "https://portal.backend.example/forgot-password";
                 // Set only after a successful read; after a failure the next call retries straight
                 // away instead of waiting 30 seconds.
                 _lastReadTime = DateTime.Now;
@@ -332,7 +332,7 @@ namespace GarbeRa
                 string path = PluginPaths.VersionPyPath;
                 bool okTxt = WriteVersionTxt(version);
 
-                var lines = "__version__ = \"" + version + "\"\r\n" +
+                var content = "__version__ = \"" + version + "\"\r\n" +
                             "__user_type__ = \"" + userType + "\"\r\n" +
                             "__signup_url__ = \"https://portal.backend.example/signup\"\r\n" +
                             "__forgot_password_url__ = \"https://portal.backend.example/forgot-password\"\r\n";
@@ -343,7 +343,7 @@ namespace GarbeRa
                     Directory.CreateDirectory(directory);
                 }
 
-                File.WriteAllText(path, lines);
+                File.WriteAllText(path, content);
                 InvalidateCache();
                 // Success reflects only version.txt; a version.py failure reaches the catch and
                 // returns false.

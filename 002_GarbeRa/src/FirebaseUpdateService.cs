@@ -51,23 +51,20 @@ namespace GarbeRa
 
             foreach (string revitYear in REVIT_VERSIONS)
             {
-                // Copying the loop variable keeps each year's value fixed for the awaits in the
-                // body.
-                string rv = revitYear;
-                string addinsFolder = System.IO.Path.Combine("C:\\ProgramData\\Autodesk\\Revit\\Addins", rv, "GarbeRa_" + rv);
+                string addinsFolder = System.IO.Path.Combine("C:\\ProgramData\\Autodesk\\Revit\\Addins", revitYear, "GarbeRa_" + revitYear);
                 // Years without an installed add-in folder are skipped, so no request is sent for
                 // them.
                 if (!Directory.Exists(addinsFolder)) continue;
 
                 try
                 {
-                    string url = BASE_DOCUMENT_URL + CoreDocIdFor(rv);
+                    string url = BASE_DOCUMENT_URL + CoreDocIdFor(revitYear);
                     using (var request = new HttpRequestMessage(HttpMethod.Get, url))
                     {
                         if (!string.IsNullOrEmpty(SharedState.AuthToken))
                             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", SharedState.AuthToken);
                         else
-                            DebugLogger.Warn("[FirebaseUpdateService] core_dll " + rv + ": no auth token; request may be denied");
+                            DebugLogger.Warn("[FirebaseUpdateService] core_dll " + revitYear + ": no auth token; request may be denied");
                         using (var response = await _httpClient.SendAsync(request))
                         {
                             // A missing document or a denied request skips the year instead of
@@ -85,10 +82,10 @@ namespace GarbeRa
                             {
                                 updates.Add(new UpdateInfo
                                 {
-                                    Name = $"GarbeRa.Core.dll (Revit {rv})",
+                                    Name = $"GarbeRa.Core.dll (Revit {revitYear})",
                                     Version = coreVersion,
                                     CurrentVersion = currentVersion,
-                                    RevitVersion = rv,
+                                    RevitVersion = revitYear,
                                     FirebaseDocument = json
                                 });
                             }
@@ -129,7 +126,7 @@ namespace GarbeRa
                 {
                     // Reuses the document fetched during the check, so the download matches the
                     // version that was reported.
-                    var metadata = ResourcesBlobReader.ParseMetadata((JObject)update.FirebaseDocument);
+                    var metadata = ResourcesBlobReader.ParseMetadata(update.FirebaseDocument);
                     // A failed fetch throws out to the outer catch, which returns false; files
                     // already written for earlier years stay in the folder.
                     byte[] dllBytes = await ResourcesBlobReader.FetchValidatedAsync(_httpClient, metadata, "Core dll Revit " + update.RevitVersion);
