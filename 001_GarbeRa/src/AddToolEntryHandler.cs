@@ -11,8 +11,8 @@ public class AddToolEntryHandler : ICommandHandler
 {
     public CommandResult Handle(CommandContext ctx)
     {
-        string toolName = (string)ctx.Parameters?.name?.ToString();
-        string description = (string)ctx.Parameters?.description?.ToString();
+        string toolName = ctx.Parameters?.name?.ToString();
+        string description = ctx.Parameters?.description?.ToString();
         var inputSchema = ctx.Parameters?.inputSchema;
         
         // All three parameters must be present; inputSchema may be any non-null value and is

@@ -402,7 +402,7 @@ public class CommandExecutor : IExternalEventHandler
 
                 // uidoc and doc are passed by ref because the script may open or switch models. A
                 // false return means the model was not saved, and no response is sent at all.
-                bool shouldContinue = Execute_Python_script(app, ref uidoc, ref doc, parameters, out resultMessage, out responseData, pythonCode);
+                bool shouldContinue = ExecutePythonScript(app, ref uidoc, ref doc, parameters, out resultMessage, out responseData, pythonCode);
                 if (!shouldContinue)
                 {
                     GarbeRa.DebugLogger.Info("[MCP][CommandExecutor] Python fallback requested early exit (no standard response sent)");
@@ -522,7 +522,7 @@ public class CommandExecutor : IExternalEventHandler
 
             // Blocks Revit's UI thread until the server answers or the client times out. Failures
             // are only logged, so the caller gets no reply.
-            var response = client.PostAsync(Server.name + "/response", content).Result;
+            var response = client.PostAsync(Server.BaseUrl + "/response", content).Result;
 
             GarbeRa.DebugLogger.Info(
                 $"[MCP][CommandExecutor] POST /response → HTTP {(int)response.StatusCode} {response.StatusCode}");
@@ -916,7 +916,7 @@ public class CommandExecutor : IExternalEventHandler
     }
 
     // === Execute Python script ===
-    private static bool Execute_Python_script(
+    private static bool ExecutePythonScript(
     UIApplication app,
     ref UIDocument uidoc,
     ref Document doc,
@@ -936,14 +936,14 @@ public class CommandExecutor : IExternalEventHandler
 
             // Handle document opening, saving, closing and switching between more documents.
 
-            bool created = responseData.TryGetValue("created", out var c) && c is bool b0 && b0;
+            bool created = responseData.TryGetValue("created", out var createdObj) && createdObj is bool createdVal && createdVal;
             // The script asks for a model to be opened by returning created or opened as true
             // together with an existing file path. A missing file is silently ignored.
-            bool opened  = responseData.TryGetValue("opened",  out var o) && o is bool b1 && b1;
+            bool opened  = responseData.TryGetValue("opened",  out var openedObj) && openedObj is bool openedVal && openedVal;
 
             if ((created || opened)
-                && responseData.TryGetValue("path", out var pObj)
-                && pObj is string path
+                && responseData.TryGetValue("path", out var pathObj)
+                && pathObj is string path
                 && System.IO.File.Exists(path))
             {
                 var newDoc = app.OpenAndActivateDocument(path);
@@ -960,13 +960,13 @@ public class CommandExecutor : IExternalEventHandler
             // model is open, so the last open model is never closed.
             if (responseData.TryGetValue("close", out var closeObj) && closeObj is bool closeVal && closeVal)
             {
-                bool saveFlag = responseData.TryGetValue("saved", out var sObj) && sObj is bool sVal && sVal;
+                bool saveBeforeClose = responseData.TryGetValue("saved", out var savedObj) && savedObj is bool savedVal && savedVal;
 
                 var docs = app.Application.Documents;
 
                 // A failed save returns false, so Execute sends no response for the command; the
                 // model stays open.
-                if (saveFlag && !doc.IsReadOnly && doc.IsModified)
+                if (saveBeforeClose && !doc.IsReadOnly && doc.IsModified)
                 {
                     try { doc.Save(); }
                     catch (Exception) { return false; }
@@ -1042,7 +1042,7 @@ public class CommandExecutor : IExternalEventHandler
                     { "engine_failed", true },
                     { "message", "The Python engine failed and Revit must be restarted." }
                 }},
-                { "task_id", (string)pendingCommand?.task_id ?? $"unknown" },
+                { "task_id", (string)pendingCommand?.task_id ?? "unknown" },
                 { "timestamp", DateTime.Now.ToString("o") },
                 { "session_id", GarbeRa.PluginPaths.McpSessionId }
             };
@@ -1055,12 +1055,7 @@ public class CommandExecutor : IExternalEventHandler
 
             var fallbackClient = GarbeRa.HttpClientFactory.GetClient();
             var fallbackContent = new StringContent(fallbackJson, System.Text.Encoding.UTF8, "application/json");
-            var fallbackResponse = fallbackClient.PostAsync(Server.name + "/response", fallbackContent).Result;
-
-            if (!fallbackResponse.IsSuccessStatusCode)
-            {
-                var fallbackResponseContent = fallbackResponse.Content.ReadAsStringAsync().Result;
-            }
+            var fallbackResponse = fallbackClient.PostAsync(Server.BaseUrl + "/response", fallbackContent).Result;
         }
         catch (Exception)
         {

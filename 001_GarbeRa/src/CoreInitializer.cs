@@ -21,7 +21,6 @@ using Newtonsoft.Json.Linq;
 
 /// <summary>
 /// CoreInitializer.cs - Initializes all Core functionality after login
-/// This file should be placed in ClassLibrary1/ and compiled into GarbeRa.Core.dll
 /// </summary>
 public static class CoreInitializer
 {
@@ -272,7 +271,7 @@ public static class CoreInitializer
             using (var cancellation = new CancellationTokenSource(750))
             {
                 var response = HttpClientFactory.GetClient()
-                    .GetAsync(Server.name + "/healthz", cancellation.Token)
+                    .GetAsync(Server.BaseUrl + "/healthz", cancellation.Token)
                     .GetAwaiter()
                     .GetResult();
                 if (!response.IsSuccessStatusCode)
@@ -298,7 +297,7 @@ public static class CoreInitializer
     {
         try
         {
-            var uri = new Uri("https://127.0.0.1:51234");
+            var uri = new Uri(Server.BaseUrl);
             using (var client = new System.Net.Sockets.TcpClient())
                 return client.ConnectAsync(uri.Host, uri.Port).Wait(250) && client.Connected;
         }
@@ -1012,8 +1011,6 @@ public static class CoreInitializer
 
         if (panel == null) return;
 
-        // Resolve plugin path dynamically
-        string pluginFolder = GarbeRa.PluginPaths.PluginFolder;
         string assemblyPath = typeof(CoreInitializer).Assembly.Location;
 
         // MCP Listener is found by Loader reflection (not CreateButton) so it can control its state.

@@ -13,9 +13,9 @@ public class DeleteScriptHandler : ICommandHandler
 {
     public CommandResult Handle(CommandContext ctx)
     {
-        // The cast after ToString() means a missing or null parameter yields null rather than
-        // throwing, so it falls into the required-name check below.
-        string scriptName = (string)ctx.Parameters?.script_name?.ToString();
+        // A missing or null parameter yields null rather than throwing, so it falls into the
+        // required-name check below.
+        string scriptName = ctx.Parameters?.script_name?.ToString();
         
         if (string.IsNullOrWhiteSpace(scriptName))
         {

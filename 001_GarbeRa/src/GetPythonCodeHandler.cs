@@ -8,8 +8,7 @@ public class GetPythonCodeHandler : ICommandHandler
 {
     public CommandResult Handle(CommandContext ctx)
     {
-        string rawScriptName = ctx.Parameters?.script_name?.ToString();
-        string scriptName = rawScriptName;
+        string scriptName = ctx.Parameters?.script_name?.ToString();
 
         // Normalise backslash → forward-slash so both "Subfolder/Name" and
         // "Subfolder\Name" are accepted.
@@ -67,9 +66,9 @@ public class GetPythonCodeHandler : ICommandHandler
         {
             // The path is built from the raw name, so "a/b" becomes "a\b.py" under the scripts
             // folder.
-            var normalized2 = scriptName.Replace("/", "\\");
+            var relativeFilePath = scriptName.Replace("/", "\\");
             var scriptsFolder = CommandExecutor.AssemblyPaths.PythonScripts;
-            var filePath = Path.Combine(scriptsFolder, normalized2 + ".py");
+            var filePath = Path.Combine(scriptsFolder, relativeFilePath + ".py");
 
             // Rejects names such as "../x" that resolve outside the scripts folder, or outside the
             // folder of the workspace prefix that was checked above.

@@ -31,12 +31,11 @@ public static class HotKeyManager
     /// <summary>
     /// Returns the ExternalEvent, or null if Initialize has not run.
     /// </summary>
-    public static ExternalEvent GetOrCreateEvent()
+    public static ExternalEvent GetEvent()
     {
-        // This method never creates the event despite its name; callers must handle null.
         if (_hotKeyEvent == null)
         {
-            DebugLogger.Error("[HotKeyManager] GetOrCreateEvent called but ExternalEvent is NULL!");
+            DebugLogger.Error("[HotKeyManager] GetEvent called but ExternalEvent is NULL!");
         }
         return _hotKeyEvent;
     }

@@ -261,8 +261,6 @@ public class MCPListenerCommand : IExternalCommand
         if (SharedState.McpButton is not PushButton btn)
             return;
 
-        string folder = PluginPaths.PluginFolder;
-
         if (isActive)
         {
             btn.ItemText = "Activated";

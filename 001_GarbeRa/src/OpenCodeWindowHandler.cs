@@ -29,10 +29,10 @@ public class OpenCodeWindowHandler : ICommandHandler
                 {
                     workspaceId = remotePath.Substring(0, slash);
                     remotePath = remotePath.Substring(slash + 1);
-                    bool isHumanWorkspace =
+                    bool isPersonal =
                         string.Equals(workspaceId, "Human", StringComparison.OrdinalIgnoreCase) ||
                         string.Equals(workspaceId, "flow", StringComparison.OrdinalIgnoreCase);
-                    if (!isHumanWorkspace &&
+                    if (!isPersonal &&
                         !string.Equals(workspaceId, WorkspaceManager.ActiveWorkspaceId, StringComparison.Ordinal))
                     {
                         return CommandResult.Error(
@@ -42,7 +42,7 @@ public class OpenCodeWindowHandler : ICommandHandler
 
                     try
                     {
-                        if (!isHumanWorkspace)
+                        if (!isPersonal)
                         {
                             var accessible = WorkspaceMcpCatalog.LoadAccessibleWorkspaces();
                             bool canOpen = accessible.Any(

@@ -149,9 +149,9 @@ except Exception as e:
                         {
                             // Text that starts with "{" but is not valid JSON makes Parse throw.
                             // The outer catch then reports it as outer_exception.
-                            var obj = JObject.Parse(raw);
-                            message = obj["result"]?.ToString() ?? "Python execution failed.";
-                            var dataToken = obj["data"];
+                            var parsedResult = JObject.Parse(raw);
+                            message = parsedResult["result"]?.ToString() ?? "Python execution failed.";
+                            var dataToken = parsedResult["data"];
                             if (dataToken != null && dataToken.Type != JTokenType.Null)
                             {
                                 // The script's data dictionary replaces returnData entirely. The
@@ -179,9 +179,9 @@ except Exception as e:
                         }
                         else
                         {
-                            var obj = JObject.Parse(raw);
-                            message = obj["result"]?.ToString() ?? "Execution completed.";
-                            var dataToken = obj["data"];
+                            var parsedResult = JObject.Parse(raw);
+                            message = parsedResult["result"]?.ToString() ?? "Execution completed.";
+                            var dataToken = parsedResult["data"];
                             if (dataToken != null && dataToken.Type != JTokenType.Null)
                             {
                                 returnData = dataToken.ToObject<Dictionary<string, object>>();

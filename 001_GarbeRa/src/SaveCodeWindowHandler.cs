@@ -42,7 +42,7 @@ public CommandResult Handle(CommandContext ctx)
         // Only a boxed true under "saved" counts; a missing key, null, or a string "true" leaves
         // the editor marked unsaved.
         bool saved = result.ResponseData.TryGetValue("saved", out object savedValue)
-            && savedValue is bool && (bool)savedValue;
+            && savedValue is bool savedFlag && savedFlag;
 
         if (saved)
         {

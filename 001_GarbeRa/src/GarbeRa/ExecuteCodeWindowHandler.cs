@@ -25,7 +25,7 @@ namespace GarbeRa
             try
             {
                 string code = WebViewBridge.GetEditorState(windowId).Code ?? "";
-                int codeLines = code.Split('\n').Length;
+                int lineCount = code.Split('\n').Length;
 
                 // Show confirmation dialog unless skip preference is set
                 var dialogResult = TaskDialogResult.Yes;
@@ -35,7 +35,7 @@ namespace GarbeRa
                     var dialog = new TaskDialog("Execute Python Code")
                     {
                         MainInstruction = "Execute code?",
-                        MainContent = $"Window: {windowId.Substring(0, 8)}\nLines: {codeLines}\n\nRequested by: AI Assistant",
+                        MainContent = $"Window: {windowId.Substring(0, 8)}\nLines: {lineCount}\n\nRequested by: AI Assistant",
                         CommonButtons = TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No,
                         DefaultButton = TaskDialogResult.No,
                         VerificationText = "Don't show this again",

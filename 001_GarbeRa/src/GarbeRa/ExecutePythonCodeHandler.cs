@@ -36,10 +36,10 @@ namespace GarbeRa
                     WebViewBridge.ShowEditorExecutionResult(windowId, result.Item1, result.Item2, isSuccess);
                 }
                 
-                var cr = new CommandResult();
-                cr.ResultMessage = result.Item1;
-                cr.ResponseData = result.Item2;
-                return cr;
+                var commandResult = new CommandResult();
+                commandResult.ResultMessage = result.Item1;
+                commandResult.ResponseData = result.Item2;
+                return commandResult;
             }
             catch (Exception ex)
             {

@@ -161,7 +161,7 @@ namespace GarbeRa
                        json,
                        System.Text.Encoding.UTF8,
                        "application/json"))
-            using (var response = await client.PostAsync(Server.name + endpoint, content))
+            using (var response = await client.PostAsync(Server.BaseUrl + endpoint, content))
             {
                 response.EnsureSuccessStatusCode();
             }
@@ -185,15 +185,15 @@ namespace GarbeRa
             // The session id is escaped because it is placed in URL paths, and it is escaped once
             // for the poll, heartbeat and unregister URLs alike.
             string sessionId = Uri.EscapeDataString(PluginPaths.McpSessionId);
-            string serverUrl = Server.name + "/sessions/" + sessionId + "/next";
+            string pollUrl = Server.BaseUrl + "/sessions/" + sessionId + "/next";
 
-            if (string.IsNullOrWhiteSpace(serverUrl))
+            if (string.IsNullOrWhiteSpace(pollUrl))
             {
-                DebugLogger.Error("[MCP][PersistentListener] Start() resolved an empty serverUrl — aborting");
+                DebugLogger.Error("[MCP][PersistentListener] Start() resolved an empty pollUrl — aborting");
                 return;
             }
 
-            DebugLogger.Info($"[MCP][PersistentListener] Starting polling loop → {serverUrl}");
+            DebugLogger.Info($"[MCP][PersistentListener] Starting polling loop → {pollUrl}");
 
             _pollingTask = Task.Run(async () =>
             {
@@ -220,7 +220,7 @@ namespace GarbeRa
 
                         // The GET reply is JSON whose status is "idle" when there is nothing to
                         // do. Any other status is handled as a command envelope.
-                        string json = await client.GetStringAsync(serverUrl);
+                        string json = await client.GetStringAsync(pollUrl);
 
                         if (consecutiveErrors > 0)
                         {
@@ -308,7 +308,7 @@ namespace GarbeRa
                         // so we don't spam but still notice if the listener wedges.
                         if (consecutiveErrors <= 3)
                         {
-                            DebugLogger.Warn($"[MCP][PersistentListener] Poll error #{consecutiveErrors} at {serverUrl}: {ex.GetType().Name}: {ex.Message}");
+                            DebugLogger.Warn($"[MCP][PersistentListener] Poll error #{consecutiveErrors} at {pollUrl}: {ex.GetType().Name}: {ex.Message}");
                         }
                         else if (consecutiveErrors % 10 == 0)
                         {
@@ -345,7 +345,7 @@ namespace GarbeRa
             try
             {
                 var client = HttpClientFactory.GetClient();
-                string endpoint = Server.name + "/sessions/" + Uri.EscapeDataString(PluginPaths.McpSessionId) + "/unregister";
+                string endpoint = Server.BaseUrl + "/sessions/" + Uri.EscapeDataString(PluginPaths.McpSessionId) + "/unregister";
                 using (var content = new System.Net.Http.StringContent(
                            "{}",
                            System.Text.Encoding.UTF8,

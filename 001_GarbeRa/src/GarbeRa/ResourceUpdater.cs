@@ -209,8 +209,8 @@ namespace GarbeRa
                 throw new InvalidOperationException($"{label}: metadata HTTP {response.StatusCode}");
             }
             JObject rawDoc = JObject.Parse(await response.Content.ReadAsStringAsync());
-            ResourcesBlobReader.ResourceMetadata md = ResourcesBlobReader.ParseMetadata(rawDoc);
-            var fullBlob = await ResourcesBlobReader.FetchValidatedAsync(client, md, label);
+            ResourcesBlobReader.ResourceMetadata metadata = ResourcesBlobReader.ParseMetadata(rawDoc);
+            var fullBlob = await ResourcesBlobReader.FetchValidatedAsync(client, metadata, label);
             string jsonText = Encoding.UTF8.GetString(fullBlob);
             JObject payload = JObject.Parse(jsonText);
             // Callers read payload["fields"]. A blob without it is rejected here instead of
@@ -402,24 +402,24 @@ namespace GarbeRa
                 var downloadedVersions = new System.Collections.Generic.List<string>();
                 int permissionFailures = 0;
 
-                foreach (var rv in revitVersions)
+                foreach (var revitYear in revitVersions)
                 {
-                    DebugLogger.Info($"[ResourceUpdater] --- Checking Revit {rv} ---");
+                    DebugLogger.Info($"[ResourceUpdater] --- Checking Revit {revitYear} ---");
                     
                     // A Revit year counts as installed only if its add-in folder exists. Years
                     // outside this fixed list are never checked.
-                    string addinsFolder = Path.Combine(@"C:\ProgramData\Autodesk\Revit\Addins", rv, $"GarbeRa_{rv}");
+                    string addinsFolder = Path.Combine(@"C:\ProgramData\Autodesk\Revit\Addins", revitYear, $"GarbeRa_{revitYear}");
                     
                     if (!Directory.Exists(addinsFolder))
                     {
-                        DebugLogger.Info($"[ResourceUpdater] Revit {rv}: NOT INSTALLED");
+                        DebugLogger.Info($"[ResourceUpdater] Revit {revitYear}: NOT INSTALLED");
                         continue;
                     }
 
-                    string url = $"{BASE_DOCUMENT_URL}{LoaderDocIdFor(rv)}";
+                    string url = $"{BASE_DOCUMENT_URL}{LoaderDocIdFor(revitYear)}";
                     DebugLogger.Info($"[ResourceUpdater] Fetching URL: {url}");
                     
-                    HttpResponseMessage response = await GetFirestoreDocumentAsync(client, url, $"Loader Revit {rv}");
+                    HttpResponseMessage response = await GetFirestoreDocumentAsync(client, url, $"Loader Revit {revitYear}");
                     DebugLogger.Info($"[ResourceUpdater] HTTP Response: {response.StatusCode}");
                     
                     if (!response.IsSuccessStatusCode)
@@ -435,11 +435,11 @@ namespace GarbeRa
 
                     string json = await response.Content.ReadAsStringAsync();
                     var rawDoc = Newtonsoft.Json.Linq.JObject.Parse(json);
-                    ResourcesBlobReader.ResourceMetadata md = ResourcesBlobReader.ParseMetadata(rawDoc);
-                    string version = md.Version;
+                    ResourcesBlobReader.ResourceMetadata metadata = ResourcesBlobReader.ParseMetadata(rawDoc);
+                    string version = metadata.Version;
                     DebugLogger.Info($"[ResourceUpdater] Firebase version: {version ?? "NULL"}");
 
-                    string resolvedDllUrl = md.DownloadUrl;
+                    string resolvedDllUrl = metadata.DownloadUrl;
                     // Without both a version and a download URL, the year is skipped without
                     // comparing versions.
                     if (string.IsNullOrEmpty(version) || string.IsNullOrEmpty(resolvedDllUrl))
@@ -463,22 +463,22 @@ namespace GarbeRa
                         catch { }
                     }
 
-                    DebugLogger.Info($"[ResourceUpdater] Revit {rv}: needsUpdate={needsUpdate} (version check + damaged check)");
+                    DebugLogger.Info($"[ResourceUpdater] Revit {revitYear}: needsUpdate={needsUpdate} (version check + damaged check)");
 
                     if (!needsUpdate)
                     {
-                        DebugLogger.Info($"[ResourceUpdater] Revit {rv}: SKIP - No update needed");
+                        DebugLogger.Info($"[ResourceUpdater] Revit {revitYear}: SKIP - No update needed");
                         continue;
                     }
 
                     // The DLL is fetched only after the version decision, and is staged in
                     // Updates, not copied into the add-in folder. An exception here aborts the
                     // remaining years and the BAT generation.
-                    var dllBytes = await ResourcesBlobReader.FetchValidatedAsync(client, md, "Loader Revit " + rv);
-                    string filePath = Path.Combine(updatesFolder, $"GarbeRa.Loader_{rv}.dll");
+                    var dllBytes = await ResourcesBlobReader.FetchValidatedAsync(client, metadata, "Loader Revit " + revitYear);
+                    string filePath = Path.Combine(updatesFolder, $"GarbeRa.Loader_{revitYear}.dll");
                     File.WriteAllBytes(filePath, dllBytes);
-                    downloadedVersions.Add(rv);
-                    DebugLogger.Info($"[ResourceUpdater] Revit {rv}: DOWNLOADED OK!");
+                    downloadedVersions.Add(revitYear);
+                    DebugLogger.Info($"[ResourceUpdater] Revit {revitYear}: DOWNLOADED OK!");
                 }
 
                 // The BAT and pending.txt are written only when at least one DLL was staged. The

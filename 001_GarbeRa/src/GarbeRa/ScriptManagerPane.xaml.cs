@@ -120,10 +120,10 @@ namespace GarbeRa
             // Fallback to assembly resources if no scripts from PythonScripts
             if (scripts.Count == 0)
             {
-                string humanPythonPath = CommandExecutor.AssemblyPaths.PythonScripts;
-                var scriptLoaderScripts = PythonScriptLoader.LoadScripts(humanPythonPath);
+                string pythonScriptsPath = CommandExecutor.AssemblyPaths.PythonScripts;
+                var loadedScripts = PythonScriptLoader.LoadScripts(pythonScriptsPath);
 
-                foreach (var script in scriptLoaderScripts)
+                foreach (var script in loadedScripts)
                 {
                     if (script.Key.StartsWith("Human/"))
                     {
@@ -133,7 +133,7 @@ namespace GarbeRa
                         var scriptItem = new ScriptItem
                         {
                             Name = scriptName,
-                            FullPath = Path.Combine(humanPythonPath, script.Key.Replace("/", "\\") + ".py"),
+                            FullPath = Path.Combine(pythonScriptsPath, script.Key.Replace("/", "\\") + ".py"),
                             Description = ExtractDescription(script.Value),
                             HotKey = hotkeys.ContainsKey(scriptName) ? hotkeys[scriptName] : "",
                             Tags = FlowEditor.ToolMetaParser.GetTags(toolMeta)
@@ -873,14 +873,14 @@ namespace GarbeRa
         // Inline HotKey editing
         private void HotkeyBorder_MouseEnter(object sender, MouseEventArgs e)
         {
-            var border = sender as Grid;
-            border.Background = new SolidColorBrush(Colors.LightGray);
+            var hotkeyCell = sender as Grid;
+            hotkeyCell.Background = new SolidColorBrush(Colors.LightGray);
         }
 
         private void HotkeyBorder_MouseLeave(object sender, MouseEventArgs e)
         {
-            var border = sender as Grid;
-            border.Background = Brushes.Transparent;
+            var hotkeyCell = sender as Grid;
+            hotkeyCell.Background = Brushes.Transparent;
         }
 
         private void HotkeyText_MouseDown(object sender, MouseButtonEventArgs e)
@@ -1214,11 +1214,9 @@ namespace GarbeRa
 
         private void NewToolButton_Click(object sender, RoutedEventArgs e)
         {
-            string template = NewToolTemplate;
-
             try
             {
-                var editorWindow = EditorWindowManager.Instance.OpenWindow(template, "New Human Tool");
+                EditorWindowManager.Instance.OpenWindow(NewToolTemplate, "New Human Tool");
             }
             catch (Exception ex)
             {
@@ -1259,7 +1257,7 @@ namespace GarbeRa
         {
             try
             {
-                var editorWindow = EditorWindowManager.Instance.OpenWindowFromFile(scriptName);
+                EditorWindowManager.Instance.OpenWindowFromFile(scriptName);
             }
             catch (Exception ex)
             {
@@ -1280,8 +1278,8 @@ namespace GarbeRa
                 {
                     DebugLogger.Info($"[HotKeysToggleButton_Click] Attempting to START HotKeys...");
 
-                    // Get or create ExternalEvent from HotKeyManager
-                    var externalEvent = HotKeyManager.GetOrCreateEvent();
+                    // Get ExternalEvent from HotKeyManager
+                    var externalEvent = HotKeyManager.GetEvent();
 
                     if (externalEvent != null)
                     {

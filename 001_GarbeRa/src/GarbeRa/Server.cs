@@ -7,6 +7,6 @@ namespace GarbeRa
     /// </summary>
     public static class Server
     {
-        public static readonly string name = "https://127.0.0.1:51234";
+        public static readonly string BaseUrl = "https://127.0.0.1:51234";
     }
 }

@@ -646,7 +646,7 @@ namespace GarbeRa
 
             if (enabled && !KeyboardListener.IsRunning)
             {
-                var externalEvent = HotKeyManager.GetOrCreateEvent();
+                var externalEvent = HotKeyManager.GetEvent();
                 if (externalEvent != null)
                     KeyboardListener.Start(externalEvent);
                 else

@@ -1001,11 +1001,11 @@ namespace GarbeRa
                 DebugLogger.Info(
                     "[WebViewPane] Raw WebMessageAsJson: " + RedactSensitiveWebMessage(e.WebMessageAsJson));
 
-                string tryGetAsString = null;
+                string messageAsString = null;
 
                 try
                 {
-                    tryGetAsString = e.TryGetWebMessageAsString();
+                    messageAsString = e.TryGetWebMessageAsString();
                 }
                 catch
                 {
@@ -1013,7 +1013,7 @@ namespace GarbeRa
 
                 DebugLogger.Info(
                     "[WebViewPane] TryGetWebMessageAsString: " +
-                    (tryGetAsString == null ? "<not string>" : RedactSensitiveWebMessage(tryGetAsString)));
+                    (messageAsString == null ? "<not string>" : RedactSensitiveWebMessage(messageAsString)));
 
                 // The payload is passed on to the bridge as compact JSON text, or as null when the
                 // message has no payload.

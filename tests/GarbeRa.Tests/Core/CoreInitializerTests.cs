@@ -21,7 +21,7 @@ public class CoreInitializerTests
 
         core::CoreInitializer.Initialize(new UIControlledApplication(), null, null, null, null);
 
-        Assert.NotNull(core::HotKeyManager.GetOrCreateEvent());
+        Assert.NotNull(core::HotKeyManager.GetEvent());
         Assert.True(core::MCPListenerCommand.TriggerExecution());
         Assert.True(core::PostLoginInitializer.RequestInitialize());
         Assert.True(ApiThread.WaitForIdle(TimeSpan.FromSeconds(10)));
