@@ -269,7 +269,8 @@ namespace GarbeRa
         }
 
         /// <summary>
-        /// Centralised <c>ErrorCode_From_String</c> table. Unknown values fall
+        /// Centralised table from the backend's code string to
+        /// <see cref="BackendErrorCode"/>. Unknown values fall
         /// back to <see cref="BackendErrorCode.Internal"/> so a future backend
         /// rename never propagates a confusing "Unknown" to operators.
         /// </summary>
