@@ -15,8 +15,8 @@ for (int i = 0; i < args.Length; i++)
 }
 addinPath ??= new[]
 {
-    Path.Combine("002_GarbeRa", "bin", "Debug", "net48", "GarbeRa.addin"),
-    Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "002_GarbeRa", "bin", "Debug", "net48", "GarbeRa.addin")
+    Path.Combine("GarbeRa.Loader", "bin", "Debug", "net48", "GarbeRa.addin"),
+    Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "GarbeRa.Loader", "bin", "Debug", "net48", "GarbeRa.addin")
 }.FirstOrDefault(File.Exists) ?? "GarbeRa.addin";
 addinPath = Path.GetFullPath(addinPath);
 
