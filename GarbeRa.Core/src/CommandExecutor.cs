@@ -1055,7 +1055,7 @@ public class CommandExecutor : IExternalEventHandler
 
             var fallbackClient = GarbeRa.HttpClientFactory.GetClient();
             var fallbackContent = new StringContent(fallbackJson, System.Text.Encoding.UTF8, "application/json");
-            var fallbackResponse = fallbackClient.PostAsync(Server.BaseUrl + "/response", fallbackContent).Result;
+            fallbackClient.PostAsync(Server.BaseUrl + "/response", fallbackContent).Wait();
         }
         catch (Exception)
         {
